@@ -1,0 +1,24 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Rendario.Common;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Common.Pyramid;
+using Rendario.Applications.Perseus.ViewModels;
+
+namespace Rendario.Applications.Perseus.Views
+{
+    /// <summary>
+    /// Interaction logic for FiducialView.xaml
+    /// </summary>
+    public partial class FiducialView : UserControl
+    {
+        /// <summary>
+        /// All content is declared in the XAML, so the constructor only builds the tree.
+        /// </summary>
+        public FiducialView()
+        {
+            InitializeComponent();
+        }
+    }
+}
