@@ -411,7 +411,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 Matrix rotateMatrix;
                 try
                 {
-                    rotateMatrix = new Matrix();
+                    rotateMatrix = Matrix.Identity;
                     rotateMatrix.RotateAt(Rotation, rotationalCenter.X, rotationalCenter.Y);
                     gfx.Transform = rotateMatrix.ToDrawing2dMatrix();
                     // The background circle has a diameter of twice the cross size, so it reaches
@@ -696,7 +696,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 angle = ZoomLayerTransform.GetAngle().GetValue(AngleUnit.Degrees);
             // Built in this order the matrix scales, then rotates, then moves to (x, y), so x and
             // y are screen offsets of the image origin and do not depend on the rotation.
-            var matrix = default(Matrix);
+            var matrix = Matrix.Identity;
             matrix.Scale(scale.Value, scale.Value);
             matrix.Rotate(angle.Value);
             matrix.Translate(x.Value, y.Value);
