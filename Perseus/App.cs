@@ -1,6 +1,11 @@
 using System;
 using System.Windows;
 
+using Rendario.Applications.Perseus.ImagePyramidManager;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Rendario.Applications.Perseus.Plugin.Services;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Services;
 using Rendario.Applications.Perseus.Views;
 
 using SplashScreen = Rendario.Applications.Perseus.Views.SplashScreen;
@@ -8,17 +13,34 @@ using SplashScreen = Rendario.Applications.Perseus.Views.SplashScreen;
 namespace Rendario.Applications.Perseus
 {
     /// <summary>
-    /// The program's start: shows the splash screen while the main window is made, then runs
-    /// with the main window.
+    /// The program's start: shows the splash screen while the services, the project and the main
+    /// window are made, then runs with the main window.
     /// </summary>
     public class App : Application
     {
+        public ServiceContainer ServiceContainer { get; private set; }
+
+        public PluginContainer PluginContainer { get; private set; }
+
+        public ImagePyramidProvider ImagePyramidProvider { get; private set; }
+
+        public PerseusProject Project { get; private set; }
+
         [STAThread]
         public static void Main()
         {
             App app = new App();
             SplashScreen splash = new SplashScreen();
             splash.Show();
+
+            app.ServiceContainer = new ServiceContainer();
+            app.ServiceContainer.Register<ILayerLockService>(new LayerLockService());
+            app.ServiceContainer.Register<IConfigurationManager>(new ConfigurationManager());
+            app.ServiceContainer.Register<ILicenseManager>(new Rendario.Licensing.LicenseManager());
+            app.ServiceContainer.Register(new ViewerObjectsService());
+            app.PluginContainer = new PluginContainer();
+            app.ImagePyramidProvider = new ImagePyramidProvider();
+            app.Project = new PerseusProject();
 
             PerseusWindow window = new PerseusWindow { Title = "Perseus" };
             app.MainWindow = window;
