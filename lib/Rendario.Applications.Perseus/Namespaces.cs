@@ -19,3 +19,17 @@ namespace Rendario.Applications.Perseus.Utilities
     {
     }
 }
+
+namespace Rendario.Applications.Perseus.Base.ViewModels
+{
+    internal static class NamespaceMarker
+    {
+    }
+}
+
+namespace Rendario.Applications.Perseus.ViewModels.Util
+{
+    internal static class NamespaceMarker
+    {
+    }
+}
