@@ -25,6 +25,8 @@ using Rendario.Applications.SAL;
 using Rendario.Imaging.DisplayClient;
 using Rendario.Logging;
 using Rendario.Types;
+using Angle = Rendario.Types.Angle;
+using Length = Rendario.Types.Length;
 using MouseWheelEventArgs = Rendario.Applications.Perseus.Views.Utilities.MouseHook.MouseWheelEventArgs;
 
 namespace Rendario.Applications.Perseus.Views
@@ -644,7 +646,7 @@ namespace Rendario.Applications.Perseus.Views
 
                 // Scale is applied first so the StageToView calls below already see the new zoom;
                 // the second call then only pans.
-                panAndZoomLayer.SetPositionAndScale(null, null, newScale);
+                panAndZoomLayer.SetPositionAndScale(null, null, newScale, null);
                 var pointOnViewport =
                     viewportTransform.StageToView(bounds.GetCenterAsPointLength());
                 // The stage origin is subtracted so that only the bounds centre's offset from the
@@ -1581,7 +1583,7 @@ namespace Rendario.Applications.Perseus.Views
                 finally
                 {
                     if (drawingLayer != null)
-                        drawingLayer.Dispose();
+                        ((IDisposable)drawingLayer).Dispose();
                     drawingLayer = null;
                 }                
             }

@@ -17,7 +17,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 {
     using System.Configuration;
     using Base.Types;
-    using Common.Utils;
+    using Rendario.Applications.Common.Utils;
 
     internal class DragHandler
     {
@@ -131,7 +131,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                         var scanPixels = tl.ScanResolution;
                         var vfw = dStageHorScanToPixel * scanPixels.Height;
 
-                        var stagePositioning = new Common.TilingMath.StagePositioning(
+                        var stagePositioning = new Rendario.Applications.Common.TilingMath.StagePositioning(
                             new PointLength((double)tl.Origin.X, (double)tl.Origin.Y, LinearUnit.Meters),
                             tl.Columns, 
                             tl.Rows, 
