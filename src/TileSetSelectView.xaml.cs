@@ -7,6 +7,17 @@ namespace Rendario.Applications.Perseus.Views
     using System.Windows.Controls;
 
     /// <summary>
+    /// Interaction logic for TileSetSelectView.xaml: the tile set templates to choose from.
+    /// </summary>
+    public partial class TileSetSelectView : UserControl
+    {
+        public TileSetSelectView()
+        {
+            InitializeComponent();
+        }
+    }
+
+    /// <summary>
     /// Picks "NormalTemplate" for a TileSetTemplate item and "EmptyTemplate" for anything else,
     /// including null.
     /// </summary>

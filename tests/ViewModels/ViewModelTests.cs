@@ -85,6 +85,8 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewModels
             Assert.Equal(2, viewModel.CurrentPlane);
             viewModel.CurrentPlane = -3;
             Assert.Equal(0, viewModel.CurrentPlane);
+            viewModel.StepPlaneUpCommand.Execute(null);
+            Assert.Equal(1, viewModel.CurrentPlane);
             Assert.Contains("CurrentImages", changed);
         }
     }

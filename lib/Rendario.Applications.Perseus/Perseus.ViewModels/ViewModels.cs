@@ -201,15 +201,24 @@ namespace Rendario.Applications.Perseus.ViewModels
         public ZStackBrowserViewModel()
         {
             this.ImageStacks = new List<TileImageStack>();
+            this.StepPlaneUpCommand = new RelayCommand(p => this.CurrentPlane++);
+            this.StepPlaneDownCommand = new RelayCommand(p => this.CurrentPlane--);
         }
 
         public event EventHandler ImageStacksRefreshed;
 
         public IList<TileImageStack> ImageStacks { get; private set; }
 
-        public int PlaneCount
+        public RelayCommand StepPlaneUpCommand { get; private set; }
+
+        public RelayCommand StepPlaneDownCommand { get; private set; }
+
+        /// <summary>
+        /// The index of the centre stack's last plane.
+        /// </summary>
+        public int LastPlane
         {
-            get { return this.ImageStacks.Count == 0 ? 0 : this.ImageStacks[4 < this.ImageStacks.Count ? 4 : 0].Planes.Count; }
+            get { return this.ImageStacks.Count == 0 ? 0 : this.ImageStacks[4 < this.ImageStacks.Count ? 4 : 0].Planes.Count - 1; }
         }
 
         /// <summary>
@@ -220,7 +229,7 @@ namespace Rendario.Applications.Perseus.ViewModels
             get { return this.currentPlane; }
             set
             {
-                int plane = Math.Max(0, Math.Min(value, this.PlaneCount - 1));
+                int plane = Math.Max(0, Math.Min(value, this.LastPlane));
                 if (this.SetProperty(ref this.currentPlane, plane, "CurrentPlane"))
                     this.OnPropertyChanged("CurrentImages");
             }
@@ -247,8 +256,8 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             this.ImageStacks = new List<TileImageStack>(stacks);
             this.currentPlane = -1;
-            this.CurrentPlane = this.PlaneCount / 2;
-            this.OnPropertyChanged("PlaneCount");
+            this.CurrentPlane = (this.LastPlane + 1) / 2;
+            this.OnPropertyChanged("LastPlane");
             EventHandler handler = this.ImageStacksRefreshed;
             if (handler != null)
                 handler(this, EventArgs.Empty);
