@@ -14,7 +14,7 @@ namespace Rendario.Applications.Perseus
 {
     /// <summary>
     /// The program's start: shows the splash screen while the services, the project and the main
-    /// window are made, then runs with the main window.
+    /// window with the tile viewer are made, then runs with the main window.
     /// </summary>
     public class App : Application
     {
@@ -42,7 +42,15 @@ namespace Rendario.Applications.Perseus
             app.ImagePyramidProvider = new ImagePyramidProvider();
             app.Project = new PerseusProject();
 
-            PerseusWindow window = new PerseusWindow { Title = "Perseus" };
+            ViewerControl viewer = new ViewerControl
+            {
+                ServiceContainer = app.ServiceContainer,
+                PluginContainer = app.PluginContainer,
+                ImagePyramidProvider = app.ImagePyramidProvider,
+                ProjectData = app.Project,
+                Data = app.Project.Layers
+            };
+            PerseusWindow window = new PerseusWindow { Title = "Perseus", Content = viewer };
             app.MainWindow = window;
             window.Show();
             splash.Close();
