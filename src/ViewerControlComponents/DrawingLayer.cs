@@ -1819,7 +1819,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             var viewRect = viewportTransform.LayerToView(tileLayer, fovRectangle);
 
             var tempRect = viewRect.ToArray();
-            var rotation = new System.Windows.Media.Matrix();
+            var rotation = System.Windows.Media.Matrix.Identity;
             rotation.Rotate(-rotationAngle);
             rotation.Transform(tempRect);
 
@@ -1845,7 +1845,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                     (lollipopCircle[2].Y - lollipopCircle[0].Y)/2 + lollipopCircle[0].Y),
             };
 
-            var unrotation = new System.Windows.Media.Matrix();
+            var unrotation = System.Windows.Media.Matrix.Identity;
             unrotation.Rotate(rotationAngle);
             unrotation.Transform(lollipopLine);
             unrotation.Transform(lollipopCenter);
@@ -1928,7 +1928,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                     // This is not an a absolute value, but shows if text rotation display is flipped and counter-rotated (around 180°)
                     var matrix = viewportTransform.TransformForLayer(layer, true);
                     double matrixRotation = (float)matrix.GetAngle().GetValue(AngleUnit.Degrees);
-                    System.Windows.Media.Matrix reverseMatrix = new System.Windows.Media.Matrix();
+                    System.Windows.Media.Matrix reverseMatrix = System.Windows.Media.Matrix.Identity;
                     reverseMatrix.Rotate(-matrixRotation);
                     var labelLine = new System.Windows.Point[5];
                     // Visible part of the caption line
@@ -1974,7 +1974,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                         }
                     }
                     labelLine = new[] {new System.Windows.Point(textMiddle, labelLine[1].Y)};
-                    var rotation = new System.Windows.Media.Matrix();
+                    var rotation = System.Windows.Media.Matrix.Identity;
                     rotation.Rotate(matrixRotation);
                     rotation.Transform(labelLine);
                     var textLinePositionR = labelLine[0];
@@ -3118,7 +3118,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                     var ctop = normalized.Location.Y + (int)Math.Round(normalized.Size.Height / 2.0);
                     var centerPoint = new Point(cleft, ctop);
                     var convertedCenterPoint = viewportTransform.ViewToStage(centerPoint);
-                    var tfwTransform = new System.Windows.Media.Matrix();
+                    var tfwTransform = System.Windows.Media.Matrix.Identity;
                     // Rotated back by the viewer angle, giving the centre in an unrotated frame.
                     tfwTransform.Rotate(-viewportTransform.GetViewerRotation().GetValue(AngleUnit.Degrees));
                     var transformedCenterPoint = new[]

@@ -33,7 +33,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         /// </summary>
         public static readonly float ScaleUpFactor = 1e6f; //1/1e-6
 
-        private readonly Matrix imageTransform;
+        private readonly Matrix imageTransform = Matrix.Identity;
 
         private Matrix imageMediaTransform;
 
@@ -153,7 +153,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             Point[] points = { new Point(stagePosition.X.Value, stagePosition.Y.Value) };
 
 
-            var transform = new Matrix();
+            var transform = Matrix.Identity;
             // With no R on the position, only the stage rotation is undone; with R, the relative
             // angle R minus StageR is used.
             var rotateValue = stagePosition.HasR
@@ -272,7 +272,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 new Point(ToDouble(rect.Right), ToDouble(rect.Bottom)),
                 new Point(ToDouble(rect.Left), ToDouble(rect.Bottom))
             };
-            var transform = new Matrix();
+            var transform = Matrix.Identity;
             // Relative Layer angle
             var relativeAngle = (rect.Angle.ToRendarioType() - StageR) + GetViewerRotation();
             transform.Rotate(relativeAngle.GetValue(AngleUnit.Degrees));
@@ -293,7 +293,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 new Point(ToDouble(rect.Right), ToDouble(rect.Bottom)),
                 new Point(ToDouble(rect.Left), ToDouble(rect.Bottom))
             };
-            var transform = new Matrix();
+            var transform = Matrix.Identity;
             // The rectangle centre, converted to micrometres like the corners, is the pivot.
             var center = new Point(rect.X.Meters * ScaleUpFactor, rect.Y.Meters * ScaleUpFactor);
             var angle = 0.0;
@@ -442,7 +442,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         public Matrix TransformForLayer(IVisibleLayer visibleLayer, bool withRotation)
         {
 
-            var layerTransform = new Matrix();
+            var layerTransform = Matrix.Identity;
             //scale down for view
             layerTransform.Scale(1 / ScaleUpFactor, 1 / ScaleUpFactor);
             //rotate relative to layer center 
@@ -479,7 +479,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 
         public System.Drawing.Point RotatePointToLayer(IVisibleLayer layer, System.Drawing.Point point)
         {
-            var transform = new Matrix();
+            var transform = Matrix.Identity;
 
             var center = GetStageCenterInView();
             var relativeAngle = (StageR - layer.Angle) + GetViewerRotation();
@@ -496,7 +496,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 
         public System.Drawing.Point RotatePointToLayerNoViewerRotation(IVisibleLayer layer, System.Drawing.Point point)
         {
-            var transform = new Matrix();
+            var transform = Matrix.Identity;
 
             var center = GetStageCenterInView();
             var relativeAngle = (StageR - layer.Angle);

@@ -1,8 +1,11 @@
 // Stand-in for the outside renderer's display control (Rendario.Imaging.DisplayClient): a
 // WinForms control that holds layers in the order they are added, paints them in that order,
 // and routes the mouse buttons, drags, clicks and wheel bound with BindMouse to the bound layer
-// and function. Bindings are tried in layer order, then in the order they were bound; a binding
-// matches when its button and its modifier keys are exactly those pressed.
+// and function. A binding matches when its button and its modifier keys are exactly those
+// pressed. A press goes to every matching binding; those whose MouseDown returns true get the
+// moves. Past the drag distance the matching bindings are offered the drag in layer order, then
+// bind order, and the first to take it gets the moves too. The release goes to every layer that
+// saw the press. The wheel goes to the first matching binding.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -27,7 +30,8 @@ namespace Rendario.Imaging.DisplayClient
         private readonly List<Binding> bindings = new List<Binding>();
         private readonly Dictionary<Keys, Action> hotKeys = new Dictionary<Keys, Action>();
         private List<Binding> pressed;
-        private Binding captured;
+        private List<Binding> receivers;
+        private Binding dragging;
         private bool dragTried;
         private Point pressPoint;
 
@@ -194,17 +198,10 @@ namespace Rendario.Imaging.DisplayClient
             base.OnMouseDown(e);
             this.Focus();
             this.pressPoint = e.Location;
-            this.captured = null;
+            this.dragging = null;
             this.dragTried = false;
             this.pressed = this.Matching(ToButtons(e.Button) | (e.Clicks == 2 ? Buttons.Double : Buttons.None));
-            foreach (Binding binding in this.pressed)
-            {
-                if (binding.Layer.MouseDown(this, this.ClientRectangle, e.Location, binding.Function))
-                {
-                    this.captured = binding;
-                    break;
-                }
-            }
+            this.receivers = this.pressed.Where(b => b.Layer.MouseDown(this, this.ClientRectangle, e.Location, b.Function)).ToList();
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
@@ -215,30 +212,27 @@ namespace Rendario.Imaging.DisplayClient
                 this.SetLayerCursor(e.Location);
                 return;
             }
-            if (this.captured == null)
+            if (!this.dragTried)
             {
                 Size drag = SystemInformation.DragSize;
-                if (this.dragTried || (Math.Abs(e.X - this.pressPoint.X) < drag.Width && Math.Abs(e.Y - this.pressPoint.Y) < drag.Height))
+                if (Math.Abs(e.X - this.pressPoint.X) < drag.Width && Math.Abs(e.Y - this.pressPoint.Y) < drag.Height)
                     return;
                 this.dragTried = true;
-                this.captured = this.pressed.FirstOrDefault(
+                this.dragging = this.pressed.FirstOrDefault(
                     b => b.Layer.DragStarted(this, this.ClientRectangle, this.pressPoint, e.Location, b.Function));
             }
-            else
-            {
-                this.captured.Layer.MouseMoved(this, this.ClientRectangle, e.Location, this.captured.Function);
-            }
+            foreach (Binding binding in this.receivers.Concat(new[] { this.dragging }).Where(b => b != null).Distinct().ToList())
+                binding.Layer.MouseMoved(this, this.ClientRectangle, e.Location, binding.Function);
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
-            IEnumerable<InputLayer> receivers = this.captured != null
-                ? new[] { this.captured.Layer }
-                : (this.pressed ?? new List<Binding>()).Select(b => b.Layer).Distinct();
+            List<InputLayer> released = (this.pressed ?? new List<Binding>()).Select(b => b.Layer).Distinct().ToList();
             this.pressed = null;
-            this.captured = null;
-            foreach (InputLayer layer in receivers.ToList())
+            this.receivers = null;
+            this.dragging = null;
+            foreach (InputLayer layer in released)
                 layer.MouseUp(this, this.ClientRectangle, e.Location);
         }
 
