@@ -31,14 +31,13 @@ namespace Rendario.Applications.Perseus.Views
 
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
-			// The presentation source exists once Loaded fires. The device scale vector is mapped
-			// back through the inverse transform, so at a 1.5 scale factor Scale becomes 1.5 / 1.5
-			// = 1.
+			// The presentation source exists once Loaded fires. A unit vector is mapped through the
+			// inverse device transform, so at a 1.5 scale factor Scale becomes 1 / 1.5 and the
+			// splash keeps its size in device pixels.
 			PresentationSource ps = PresentationSource.FromVisual(this);
 			Matrix m = ps.CompositionTarget.TransformToDevice;
 			m.Invert();
-			Size s = (Size)m.Transform((Vector)new Size(ps.CompositionTarget.TransformToDevice.M11,
-				ps.CompositionTarget.TransformToDevice.M22));
+			Size s = (Size)m.Transform(new Vector(1, 1));
 			this.Scale = s.Width;
 		}
 	}

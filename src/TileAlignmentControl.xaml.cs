@@ -739,10 +739,10 @@ namespace Rendario.Applications.Perseus.Views
             {
                 scale = displayClientControl1.Height * 1d / fieldOfView.Height;
             }
-            // A zero or negative size in the field of view gives a scale that is not positive. In
-            // that case the view falls back to 1:1 instead of flipping or collapsing the
-            // transform.
-            if (scale <= 0d)
+            // A negative size in the field of view gives a scale that is not positive, and a zero
+            // size an infinite one. In that case the view falls back to 1:1 instead of flipping or
+            // collapsing the transform.
+            if (scale <= 0d || double.IsInfinity(scale))
             {
                 scale = 1d;
             }
@@ -1205,8 +1205,8 @@ namespace Rendario.Applications.Perseus.Views
             currentScale = MatrixUtilities.GetScale(zoomLayer.Transformation.ToMediaMatrix());
             double width = clientSize.Width / currentScale;
             double height = clientSize.Height / currentScale;
-            double left = -(offsetX / currentScale) / currentScale;
-            double top = -(offsetY / currentScale) / currentScale;
+            double left = -offsetX / currentScale;
+            double top = -offsetY / currentScale;
             currentViewPort = new DrawingRectangleF((float)left, (float)top, (float)width, (float)height);
             OnViewportChanged(currentViewPort);
         }

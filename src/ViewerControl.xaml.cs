@@ -792,6 +792,17 @@ namespace Rendario.Applications.Perseus.Views
         }
 
         /// <summary>
+        /// What the left button draws with each drawing tool.
+        /// </summary>
+        private static readonly Dictionary<ViewerTool, DrawingLayerMouseAction> DrawActions = new Dictionary<ViewerTool, DrawingLayerMouseAction>
+        {
+            { ViewerTool.SelectionTool, DrawingLayerMouseAction.Draw },
+            { ViewerTool.OvalSelectionTool, DrawingLayerMouseAction.CreateTileOval },
+            { ViewerTool.RulerTool, DrawingLayerMouseAction.DrawRuler },
+            { ViewerTool.AnnotationTool, DrawingLayerMouseAction.CreateAnnotation }
+        };
+
+        /// <summary>
         /// Must be called with the same lastInstalledTool and option flags that were in effect when
         /// SetControlBindings ran, so the same bindings are removed; the option setters therefore
         /// reset before changing their flag and bind again after.
@@ -834,11 +845,14 @@ namespace Rendario.Applications.Perseus.Views
                     }
                     break;
                 case ViewerTool.SelectionTool:
-                    displayClientControl.UnbindMouse(drawingLayer, (int)DrawingLayerMouseAction.Draw);
+                case ViewerTool.OvalSelectionTool:
+                case ViewerTool.RulerTool:
+                case ViewerTool.AnnotationTool:
+                    displayClientControl.UnbindMouse(drawingLayer, (int)DrawActions[lastInstalledTool]);
                     break;
                 default:
-                    // Only MouseNavigation and SelectionTool have bindings; any other tool value
-                    // throws here and in SetControlBindings.
+                    // Only MouseNavigation and the drawing tools have bindings; any other tool
+                    // value throws here and in SetControlBindings.
                     throw new NotSupportedException("Given ViewerTool not supported: " + lastInstalledTool);
             }
         }
@@ -862,7 +876,10 @@ namespace Rendario.Applications.Perseus.Views
                     }
                     break;
                 case ViewerTool.SelectionTool:
-                    displayClientControl.BindMouse(drawingLayer, (int)DrawingLayerMouseAction.Draw, MouseButtons.Left);
+                case ViewerTool.OvalSelectionTool:
+                case ViewerTool.RulerTool:
+                case ViewerTool.AnnotationTool:
+                    displayClientControl.BindMouse(drawingLayer, (int)DrawActions[lastInstalledTool], MouseButtons.Left);
                     break;
                 default:
                     throw new NotSupportedException("Given ViewerTool not supported: " + lastInstalledTool);
@@ -1052,12 +1069,9 @@ namespace Rendario.Applications.Perseus.Views
             set { SetValue(DirtyDataCounterProperty, value); }
         }
 
-        /// <summary>
-        /// The property is registered as int, but this wrapper reads and writes bool.
-        /// </summary>
-        public bool RulerClearCounter
+        public int RulerClearCounter
         {
-            get { return (bool) GetValue(RulerClearCounterProperty); }
+            get { return (int) GetValue(RulerClearCounterProperty); }
             set { SetValue(RulerClearCounterProperty, value); }
         }
 

@@ -159,8 +159,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                                     pointLayerNoRotation.Y > rect.Location.Y - rect.Height && pointLayerNoRotation.Y < rect.Location.Y)
                                 {
                                     v = true;
-                                    ht.Column = idxRow;
-                                    ht.Row = idxCol;
+                                    ht.Column = idxCol;
+                                    ht.Row = idxRow;
                                     break;
                                 }
                             }
@@ -553,7 +553,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             {
                 angle += new Angle(360, AngleUnit.Degrees);
             }
-            while (angle.GetValue(AngleUnit.Degrees) > 360)
+            while (angle.GetValue(AngleUnit.Degrees) >= 360 - Tolerance)
             {
                 angle -= new Angle(360, AngleUnit.Degrees);
             }

@@ -1173,7 +1173,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         /// <summary>
         /// Returns the power of ten that brings a magnitude to 1 or more. wdMarkerSize is 10 and
         /// acts as the base here. Example: 0.00037 needs four multiplications, so the factor is
-        /// 10000.
+        /// 10000. A zero length gives 1.
         /// </summary>
         private int CalculateScaleFactor(double rawValue)
         {
@@ -1182,7 +1182,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             if (rawValue < 0)
                 rawValue =  -rawValue;
 
-            while (rawValue < 1)
+            while (rawValue > 0 && rawValue < 1)
             {
                 scaleFactor *= wdMarkerSize;
                 rawValue *= 10;
@@ -1627,9 +1627,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 Font font = new Font(System.Drawing.FontFamily.GenericSerif, 2000);
                 if (s.Name.ToLowerInvariant().Contains("sample area"))
                 {
-                    // Drops the first 12 characters of the name, which matches the length of
-                    // "sample area " and leaves the number.
-                    name = s.Name.Remove(0, 12);
+                    // Keeps what follows "sample area", which is the number.
+                    name = s.Name.Substring(s.Name.ToLowerInvariant().IndexOf("sample area") + "sample area".Length).Trim();
                 }
                 else if(s.Name.ToLowerInvariant().Contains("slide")) // photo_map or print_map
                 {
@@ -2209,22 +2208,22 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                         {
                             PointLength p1 = positioning.GetTLPosition(0, (uint)i);
                             PointLength p2 = positioning.GetTLPosition((uint)(cols - 1), (uint)i);
-                            // Moves p2 down one tile height so the line reaches the bottom of the
-                            // last column.
-                            p2.Y -= tileLayer.TileVfw;
+                            // Moves p2 right one tile width so the line reaches the right edge of
+                            // the last column; the second line is the row's bottom edge.
+                            p2.X += (tileLayer.TileHfw);
                             DrawGridLine(gfx, color3, p1, p2, rectangle, tilesTransform);
-                            p1.X += (tileLayer.TileHfw);
-                            p2.X = p1.X;
+                            p1.Y -= tileLayer.TileVfw;
+                            p2.Y = p1.Y;
                             DrawGridLine(gfx, color3, p1, p2, rectangle, tilesTransform);
                         }
                         for (int i = 0; i < cols; i++)
                         {
                             PointLength p1 = positioning.GetTLPosition((uint)i, 0);
                             PointLength p2 = positioning.GetTLPosition((uint)i, (uint)(rows - 1));
-                            p2.X += (tileLayer.TileHfw);
+                            p2.Y -= tileLayer.TileVfw;
                             DrawGridLine(gfx, color3, p1, p2, rectangle, tilesTransform);
-                            p1.Y -= tileLayer.TileVfw;
-                            p2.Y = p1.Y;
+                            p1.X += (tileLayer.TileHfw);
+                            p2.X = p1.X;
                             DrawGridLine(gfx, color3, p1, p2, rectangle, tilesTransform);
                         }
                     }
@@ -3893,8 +3892,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         #region static
 
         /// <summary>
-        /// Builds a grey-to-colour map for grey levels 0 to 254. A range with min above max wraps
-        /// around, selecting levels above min or below max. Where maps overlap, colours are
+        /// Builds a grey-to-colour map for grey levels 0 to 255. A range with min above max wraps
+        /// around, selecting levels from min up and up to max. Where maps overlap, colours are
         /// averaged pairwise in list order.
         /// </summary>
         public static System.Drawing.Imaging.ColorMap[] GenerateColorMap(IList<Project.ColorMap> colorDatas)
@@ -3904,11 +3903,11 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             foreach (Project.ColorMap colorData in colorDatas)
             {
                 var solid = colorData.IsSolid;
-                for (int i = 0; i < 255; i++)
+                for (int i = 0; i <= 255; i++)
                 {
                     if (i >= colorData.UserMinPixelIntensity && i <= colorData.UserMaxPixelIntensity ||
                         colorData.UserMinPixelIntensity > colorData.UserMaxPixelIntensity &&
-                        (i > colorData.UserMinPixelIntensity || i < colorData.UserMaxPixelIntensity))
+                        (i >= colorData.UserMinPixelIntensity || i <= colorData.UserMaxPixelIntensity))
                     {
                         var oldColor = Color.FromArgb(i, i, i);
                         Color newColor;
@@ -3944,7 +3943,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         /// </summary>
         private static Color Tint(Color source, Color tint, bool isSolid)
         {
-            if (tint == Color.Transparent)
+            if (tint.ToArgb() == Color.Transparent.ToArgb())
             {
                 return Color.Transparent;
             }
@@ -3962,7 +3961,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         /// </summary>
         private static Color Join(Color source, Color tint)
         {
-            if (tint == Color.Transparent)
+            if (tint.ToArgb() == Color.Transparent.ToArgb())
             {
                 return Color.Transparent;
             }

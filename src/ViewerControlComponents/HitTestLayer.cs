@@ -48,8 +48,9 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         public override void OnMouseLeave()
         {
             base.OnMouseLeave();
-            // Clears the hits without raising HitsChangedEvent.
             HitLayers = new List<IVisibleLayer>();
+            if (HitsChangedEvent != null)
+                HitsChangedEvent();
         }
 
         private void TestLayers(Point point)

@@ -461,6 +461,11 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 {
                     ZoomAtPoint(delta, point, mgr.ImageBounds, client);
                 }
+                else if (index == (int)ControlMode.WheelRotate)
+                {
+                    // Shift+wheel turns the view a degree a step about the client centre.
+                    Rotate(delta, new System.Windows.Point(client.Left + client.Width / 2, client.Top + client.Height / 2));
+                }
             }
         }
 
@@ -801,6 +806,9 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 displayClientControl.ImageBounds.Width;
             var targetValues = new[] { CurrentOffsetX, CurrentOffsetY, CurrentZoom };
             var values = new double[3];
+            // The image is centred in the window, as the viewer's initial view is.
+            values[0] = client.Width / 2;
+            values[1] = client.Height / 2;
             values[2] = zoom;
             if (useAnimation)
                 CurrentAnimationSequence = animation.Start(targetValues, values, null);
@@ -867,13 +875,14 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         private void ZoomOutAnimationFinished(SpringAnimation animation, object context, int sequenceId)
         {
             // The handler removes itself on the first Finished it sees, whichever sequence that
-            // is; the lock is released only when the sequence still matches the current one.
+            // is, and releases the lock with it; the callback runs only when the sequence still
+            // matches the current one.
             animation.Finished -= ZoomOutAnimationFinished;
             displayClientControl.Invoke(new MethodInvoker(() =>
             {
+                lockZoomOutToCoordinates.Unlock();
                 if (sequenceId == CurrentAnimationSequence)
                 {
-                    lockZoomOutToCoordinates.Unlock();
                     if (context is EventHandler)
                         ((EventHandler)context)(this, EventArgs.Empty);
                 }

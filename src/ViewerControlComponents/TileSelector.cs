@@ -264,7 +264,7 @@ public class TileSelector : InputLayer
         if (results.InsideLayer
             && results.Edge == EdgeMode.None)
         {
-            TileData tile = ActiveTileLayer.Tiles[results.Column, results.Row];
+            TileData tile = ActiveTileLayer.Tiles[results.Row, results.Column];
 
             // Once a gesture has started, enabling wins over the function. MouseMoved reaches this
             // branch for every tile the multi-select drag passes over.
@@ -329,7 +329,7 @@ public class TileSelector : InputLayer
 
                 // Select range in selection order
                 var selectionList = new List<TileData>();
-                // Tiles is indexed [column, row], so GetLength(0) is the column count. Inner rows
+                // Tiles is indexed [row, column], so GetLength(1) is the column count. Inner rows
                 // take full width; only the first and last rows are clipped. For example, with 5
                 // columns, an anchor at column 3 row 1 and a click at column 1 row 2 select (3,1),
                 // (4,1), (0,2) and (1,2).
@@ -339,13 +339,13 @@ public class TileSelector : InputLayer
                     if (i == startY)
                         currentStartX = startX;
 
-                    int currentEndX = ActiveTileLayer.Tiles.GetLength(0) - 1;
+                    int currentEndX = ActiveTileLayer.Tiles.GetLength(1) - 1;
                     if (i == endY)
                         currentEndX = endX;
 
                     for (int j = currentStartX; j <= currentEndX; ++j)
                     {
-                        selectionList.Add(ActiveTileLayer.Tiles[j, i]);
+                        selectionList.Add(ActiveTileLayer.Tiles[i, j]);
                     }
                 }
 

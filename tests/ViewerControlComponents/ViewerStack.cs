@@ -39,6 +39,11 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
                 this.OnMouseUp(new MouseEventArgs(button, 1, point.X, point.Y, 0));
             }
 
+            public void Leave()
+            {
+                this.OnMouseLeave(System.EventArgs.Empty);
+            }
+
             public void Hover(Point point)
             {
                 this.OnMouseMove(new MouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, point.X, point.Y, 0));
@@ -88,6 +93,25 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             this.Display.BindMouse(this.TileSelector, (int)TileSelectorMouseAction.Select, Buttons.Left);
 
             this.PanAndZoom.SetPositionAndScale(200, 150, Scale, 0);
+        }
+
+        /// <summary>
+        /// Binds the left button to a drawing tool's function in place of move and resize.
+        /// </summary>
+        public void UseTool(DrawingLayerMouseAction action)
+        {
+            this.Display.UnbindMouse(this.Drawing, (int)this.tool);
+            this.Display.BindMouse(this.Drawing, (int)action, Buttons.Left);
+            this.tool = action;
+        }
+
+        private DrawingLayerMouseAction tool = DrawingLayerMouseAction.MoveResize;
+
+        public void Drag(Point from, Point to)
+        {
+            this.Display.Press(from);
+            this.Display.Move(to);
+            this.Display.Release(to);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Threading;
 
 using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Views.ViewerControlComponents;
 using Rendario.Applications.Perseus.ViewModels;
 using Rendario.Applications.SAL;
 using Rendario.Types;
@@ -23,7 +24,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         }
 
         // 3 rows and 4 columns of 100 µm square tiles whose top-left corner is at (-200, 150) µm.
-        private static TileLayer Tiles()
+        internal static TileLayer Tiles()
         {
             return new TileLayer("tiles", new Position(new QLength(-200e-6), new QLength(150e-6), new Rendario.Common.Quantities.Angle(0, Rendario.Common.Quantities.AngleUnit.Degrees)),
                 3, 4, new Length(100, LinearUnit.Micrometers), new Size(1000, 1000), 0, 0);
@@ -64,6 +65,45 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         }
 
         [Fact]
+        public void TheDrawingToolsDrawTileSetsAndAnnotationsOnTheStage()
+        {
+            var stack = new ViewerStack();
+            var tileSets = new List<DrawingLayer.TileSetDrawnEventArgs>();
+            var annotations = new List<DrawingLayer.AnnotationDrawnEventArgs>();
+            stack.Drawing.TileSetDrawn += (s, e) => tileSets.Add(e);
+            stack.Drawing.AnnotationDrawn += (s, e) => annotations.Add(e);
+
+            stack.UseTool(DrawingLayerMouseAction.CreateTileOval);
+            stack.Drag(stack.ViewOf(-100, 50), stack.ViewOf(100, -50));
+            stack.UseTool(DrawingLayerMouseAction.CreateAnnotation);
+            stack.Drag(stack.ViewOf(0, 0), stack.ViewOf(300, -300));
+
+            Assert.True(tileSets.Single().Oval);
+            Assert.Equal(0, tileSets[0].Origin.X, 9);
+            Assert.Equal(0, tileSets[0].Origin.Y, 9);
+            Assert.Equal(200e-6, tileSets[0].Size.Width.RawValue, 9);
+            Assert.Equal(100e-6, tileSets[0].Size.Height.RawValue, 9);
+            Assert.Equal(150e-6, annotations.Single().Origin.X, 9);
+            Assert.Equal(-150e-6, annotations[0].Origin.Y, 9);
+        }
+
+        [Fact]
+        public void TheRulerToolDrawsALineBetweenTheDraggedPoints()
+        {
+            var stack = new ViewerStack();
+            stack.UseTool(DrawingLayerMouseAction.DrawRuler);
+
+            stack.Drag(stack.ViewOf(-1000, -500), stack.ViewOf(1000, -500));
+
+            using (Bitmap bitmap = stack.Paint())
+            {
+                Point onLine = stack.ViewOf(-600, -500), offLine = stack.ViewOf(-600, -1000);
+                Assert.Equal(Color.Lime.ToArgb(), bitmap.GetPixel(onLine.X, onLine.Y).ToArgb());
+                Assert.Equal(Color.Black.ToArgb(), bitmap.GetPixel(offLine.X, offLine.Y).ToArgb());
+            }
+        }
+
+        [Fact]
         public void HoveringReportsTheLayersUnderThePointer()
         {
             var stack = new ViewerStack();
@@ -78,6 +118,11 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             stack.Display.Hover(stack.ViewOf(500, 20));
             Assert.Empty(stack.HitTest.HitLayers);
             Assert.Equal(2, changes);
+
+            stack.Display.Hover(stack.ViewOf(50, 20));
+            stack.Display.Leave();
+            Assert.Empty(stack.HitTest.HitLayers);
+            Assert.Equal(4, changes);
         }
 
         [Fact]
@@ -88,10 +133,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             stack.Project.Layers.Add(area);
             stack.Drawing.ActiveLayer = area;
 
-            stack.Display.Press(stack.ViewOf(0, 0));
-            stack.Display.Move(stack.ViewOf(150, 0));
-            stack.Display.Move(stack.ViewOf(300, 0));
-            stack.Display.Release(stack.ViewOf(300, 0));
+            stack.Drag(stack.ViewOf(0, 0), stack.ViewOf(300, 0));
 
             Assert.Equal(300e-6, area.StagePosition.X.Value, 9);
             Assert.Equal(0, area.StagePosition.Y.Value, 9);
@@ -107,9 +149,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
 
             using (stack.Locks[area.Guid].Take())
             {
-                stack.Display.Press(stack.ViewOf(0, 0));
-                stack.Display.Move(stack.ViewOf(300, 0));
-                stack.Display.Release(stack.ViewOf(300, 0));
+                stack.Drag(stack.ViewOf(0, 0), stack.ViewOf(300, 0));
             }
 
             Assert.Equal(0, area.StagePosition.X.Value, 9);

@@ -8,10 +8,17 @@ using Media = System.Windows.Media;
 
 namespace Rendario.Applications.Perseus.ViewModels
 {
+    /// <summary>
+    /// What the viewer's left button does: navigate and move layers, or draw a rectangular or oval
+    /// tile set, a ruler or an annotation.
+    /// </summary>
     public enum ViewerTool
     {
         MouseNavigation,
-        SelectionTool
+        SelectionTool,
+        OvalSelectionTool,
+        RulerTool,
+        AnnotationTool
     }
 
     /// <summary>
