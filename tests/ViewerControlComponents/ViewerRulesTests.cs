@@ -110,15 +110,15 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         }
 
         [Fact]
-        public void TheScaleFactorOfAZeroLengthIsOne()
+        public async Task TheScaleFactorOfAZeroLengthIsOne()
         {
             var stack = new ViewerStack();
             MethodInfo calculate = typeof(DrawingLayer).GetMethod("CalculateScaleFactor", BindingFlags.Instance | BindingFlags.NonPublic);
 
             Task<object> zero = Task.Run(() => calculate.Invoke(stack.Drawing, new object[] { 0.0 }));
 
-            Assert.True(zero.Wait(TimeSpan.FromSeconds(5)));
-            Assert.Equal(1, zero.Result);
+            Assert.Same(zero, await Task.WhenAny(zero, Task.Delay(TimeSpan.FromSeconds(5))));
+            Assert.Equal(1, await zero);
             Assert.Equal(10000, calculate.Invoke(stack.Drawing, new object[] { 0.00037 }));
         }
 

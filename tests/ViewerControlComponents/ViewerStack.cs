@@ -29,7 +29,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
                 this.OnMouseDown(new MouseEventArgs(button, 1, point.X, point.Y, 0));
             }
 
-            public void Move(Point point, System.Windows.Forms.MouseButtons button = System.Windows.Forms.MouseButtons.Left)
+            public void MoveTo(Point point, System.Windows.Forms.MouseButtons button = System.Windows.Forms.MouseButtons.Left)
             {
                 this.OnMouseMove(new MouseEventArgs(button, 0, point.X, point.Y, 0));
             }
@@ -39,7 +39,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
                 this.OnMouseUp(new MouseEventArgs(button, 1, point.X, point.Y, 0));
             }
 
-            public void Leave()
+            public void LeaveControl()
             {
                 this.OnMouseLeave(System.EventArgs.Empty);
             }
@@ -110,7 +110,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         public void Drag(Point from, Point to)
         {
             this.Display.Press(from);
-            this.Display.Move(to);
+            this.Display.MoveTo(to);
             this.Display.Release(to);
         }
 

@@ -120,7 +120,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             Assert.Equal(2, changes);
 
             stack.Display.Hover(stack.ViewOf(50, 20));
-            stack.Display.Leave();
+            stack.Display.LeaveControl();
             Assert.Empty(stack.HitTest.HitLayers);
             Assert.Equal(4, changes);
         }
