@@ -6,6 +6,7 @@ using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Applications.Perseus.Services;
+using Rendario.Applications.Perseus.ViewModels;
 using Rendario.Applications.Perseus.Views;
 
 using SplashScreen = Rendario.Applications.Perseus.Views.SplashScreen;
@@ -14,9 +15,10 @@ namespace Rendario.Applications.Perseus
 {
     /// <summary>
     /// The program's start: shows the splash screen while the services, the project and the main
-    /// window with the tile viewer are made, then runs with the main window.
+    /// window with the tile viewer are made, then runs with the main window. The application is
+    /// itself the application service that services ask the container for.
     /// </summary>
-    public class App : Application
+    public class App : Application, IApplicationService
     {
         public ServiceContainer ServiceContainer { get; private set; }
 
@@ -37,6 +39,7 @@ namespace Rendario.Applications.Perseus
             app.ServiceContainer.Register<ILayerLockService>(new LayerLockService());
             app.ServiceContainer.Register<IConfigurationManager>(new ConfigurationManager());
             app.ServiceContainer.Register<ILicenseManager>(new Rendario.Licensing.LicenseManager());
+            app.ServiceContainer.Register<IApplicationService>(app);
             app.ServiceContainer.Register(new ViewerObjectsService());
             app.PluginContainer = new PluginContainer();
             app.ImagePyramidProvider = new ImagePyramidProvider();
@@ -48,7 +51,8 @@ namespace Rendario.Applications.Perseus
                 PluginContainer = app.PluginContainer,
                 ImagePyramidProvider = app.ImagePyramidProvider,
                 ProjectData = app.Project,
-                Data = app.Project.Layers
+                Data = app.Project.Layers,
+                CurrentTool = ViewerTool.MouseNavigation
             };
             PerseusWindow window = new PerseusWindow { Title = "Perseus", Content = viewer };
             app.MainWindow = window;
