@@ -11,6 +11,10 @@ using Rendario.Applications.Perseus.Views.ViewerControlComponents;
 using Rendario.Imaging.DisplayClient;
 using Buttons = Rendario.Imaging.DisplayClient.MouseButtons;
 
+// libgdiplus measures and draws text unsafely across threads, so the painting tests run one at
+// a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
 {
     /// <summary>
