@@ -123,14 +123,10 @@ namespace Rendario.Imaging.DisplayClient
 
         internal PointF ScreenToImage(Point point)
         {
-            ZoomLayer zoom = this.layers.OfType<ZoomLayer>().FirstOrDefault();
             PointF[] points = { point };
-            if (zoom != null)
-            {
-                Matrix inverse = zoom.Transformation.Clone();
-                inverse.Invert();
-                inverse.TransformPoints(points);
-            }
+            Matrix inverse = this.ImageToScreen.Clone();
+            inverse.Invert();
+            inverse.TransformPoints(points);
             return points[0];
         }
 
