@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.ImagePyramidManager;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;
@@ -56,6 +57,9 @@ namespace Rendario.Applications.Perseus
             };
             PerseusWindow window = new PerseusWindow { Title = "Perseus", Content = viewer };
             app.MainWindow = window;
+            // The viewer sets its first view while its display is still 0 x 0; once the window is
+            // laid out, the stage origin is centred in it.
+            window.Loaded += (sender, e) => viewer.CenterOn(FovRectangle.Empty);
             window.Show();
             splash.Close();
 

@@ -780,7 +780,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                         var width = (Length)(StageLimits.Value.Max.X - StageLimits.Value.Min.X);
                         var height = (Length)(StageLimits.Value.Max.Y - StageLimits.Value.Min.Y);
                         gfx.DrawRectangle(StageDiameterPen, (float)new Length((double)StageLimits.Value.Min.X).RawValue,
-                            (float)new Length((double)StageLimits.Value.Min.Y).RawValue, (float)width.RawValue,
+                            (float)-new Length((double)StageLimits.Value.Max.Y).RawValue, (float)width.RawValue,
                             (float)height.RawValue);
                     }
                     gfx.DrawLine(CenterCrossPen, -0.5f, 0, 0.5f, 0);

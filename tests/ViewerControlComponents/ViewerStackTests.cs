@@ -209,6 +209,26 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         }
 
         [Fact]
+        public void TheStageLimitsAndAFieldOfViewWithoutAnAngleAreDrawnWhereTheStageIs()
+        {
+            var stack = new ViewerStack();
+            stack.Drawing.CursorColor = Color.Yellow;
+            stack.Drawing.StageLimits = new Limits<Position>(new Position(new QLength(-1e-3), new QLength(-0.5e-3)),
+                new Position(new QLength(1e-3), new QLength(1.2e-3)));
+            stack.Drawing.CurrentFieldOfView = new Rendario.Applications.Perseus.Base.Types.FovRectangle(
+                new PointLength(500, -300, LinearUnit.Micrometers), new SizeLength(500, 300, LinearUnit.Micrometers));
+
+            using (Bitmap bitmap = stack.Paint())
+            {
+                bool Drawn(Point p) => Enumerable.Range(-2, 5).Any(d => bitmap.GetPixel(p.X, p.Y + d).ToArgb() != Color.Black.ToArgb()
+                    || bitmap.GetPixel(p.X + d, p.Y).ToArgb() != Color.Black.ToArgb());
+                Assert.True(Drawn(stack.ViewOf(-800, 1200)));
+                Assert.False(Drawn(stack.ViewOf(-800, -1200)));
+                Assert.True(Drawn(stack.ViewOf(250, -300)));
+            }
+        }
+
+        [Fact]
         public void AnAreaIsEnumeratedTileByTileIntoTheTargetImage()
         {
             var stack = new ViewerStack();

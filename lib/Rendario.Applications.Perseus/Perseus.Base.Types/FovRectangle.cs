@@ -18,6 +18,8 @@ namespace Rendario.Applications.Perseus.Base.Types
             this.Y = y;
             this.Width = width;
             this.Height = height;
+            this.Angle = Angle.Empty;
+            this.RotationAngle = Angle.Empty;
         }
 
         public FovRectangle(PointLength center, SizeLength size)
@@ -34,7 +36,7 @@ namespace Rendario.Applications.Perseus.Base.Types
         {
             if (angle != null)
                 this.Angle = new Angle(angle.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees), AngleUnit.Degrees);
-            this.RotationAngle = rotationAngle;
+            this.RotationAngle = rotationAngle ?? Angle.Empty;
         }
 
         public FovRectangle(FovRectangle other)
