@@ -375,7 +375,13 @@ namespace Rendario.Applications.Perseus.Views
         {
             if (e.Button == System.Windows.Forms.MouseButtons.Left)
             {
-                Cell cell = FindCell(e.Location);
+                // The click is in client pixels and the cells in tile units, so the point is taken
+                // back through the zoom layer's transformation first.
+                System.Drawing.Drawing2D.Matrix screenToImage = zoomLayer.Transformation.Clone();
+                screenToImage.Invert();
+                DrawingPointF[] location = { e.Location };
+                screenToImage.TransformPoints(location);
+                Cell cell = FindCell(DrawingPoint.Truncate(location[0]));
                 // Clicking empty space passes null and clears the selection.
                 SelectCell(cell);
             }
