@@ -110,15 +110,17 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         }
 
         [Fact]
-        public async Task TheScaleFactorOfAZeroLengthIsOne()
+        public void TheScaleFactorOfAZeroLengthIsOne()
         {
             var stack = new ViewerStack();
             MethodInfo calculate = typeof(DrawingLayer).GetMethod("CalculateScaleFactor", BindingFlags.Instance | BindingFlags.NonPublic);
 
+            // Waited for, not awaited: the display control put WinForms' synchronisation context on
+            // this thread, which runs no message loop to resume an await.
             Task<object> zero = Task.Run(() => calculate.Invoke(stack.Drawing, new object[] { 0.0 }));
 
-            Assert.Same(zero, await Task.WhenAny(zero, Task.Delay(TimeSpan.FromSeconds(5))));
-            Assert.Equal(1, await zero);
+            Assert.True(zero.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal(1, zero.Result);
             Assert.Equal(10000, calculate.Invoke(stack.Drawing, new object[] { 0.00037 }));
         }
 
