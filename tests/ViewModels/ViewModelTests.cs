@@ -67,6 +67,25 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewModels
         }
 
         [Fact]
+        public void AGroupShowsItsOwnLayersAsChildrenThatMoveInTheProject()
+        {
+            var project = new PerseusProject();
+            LayerGroup group = new LayerGroup("group"), inner = new LayerGroup("inner");
+            TileLayer tiles = TileLayerTests.CreateTileLayer();
+            project.Layers.Add(group);
+            group.Layers.Add(tiles);
+            group.Layers.Add(inner);
+
+            List<LayerViewModelBase> children = new LayerGroupViewModel(group, project, new LayerLockService()).Layers.ToList();
+
+            Assert.Equal(new ILayer[] { tiles, inner }, children.Select(child => child.Layer));
+            Assert.IsType<LayerViewModelBase>(children[0]);
+            Assert.Same(inner, ((LayerGroupViewModel)children[1]).LayerGroup);
+            children[1].MoveLayer(children[0]);
+            Assert.Equal(new ILayer[] { tiles }, inner.Layers);
+        }
+
+        [Fact]
         public void NewImageStacksAreAnnouncedAndShownFromTheirMiddlePlane()
         {
             var viewModel = new ZStackBrowserViewModel();

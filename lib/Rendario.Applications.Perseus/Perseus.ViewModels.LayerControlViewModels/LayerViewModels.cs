@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Project;
 
@@ -10,8 +11,8 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
     /// </summary>
     public class LayerViewModelBase : ViewModelBase
     {
-        private readonly PerseusProject project;
-        private readonly ILayerLockService layerLockService;
+        protected readonly PerseusProject project;
+        protected readonly ILayerLockService layerLockService;
         private bool mouseOverTopHalf;
         private bool mouseOverBottomHalf;
         private bool mouseOverMiddle;
@@ -129,6 +130,20 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         public LayerGroup LayerGroup
         {
             get { return (LayerGroup)this.Layer; }
+        }
+
+        /// <summary>
+        /// The view models of the group's own layers, in the group's order: a group inside it as a
+        /// group.
+        /// </summary>
+        public IEnumerable<LayerViewModelBase> Layers
+        {
+            get
+            {
+                return this.LayerGroup.Layers.Select(layer => layer is LayerGroup
+                    ? new LayerGroupViewModel((LayerGroup)layer, this.project, this.layerLockService)
+                    : new LayerViewModelBase(layer, this.project, this.layerLockService)).ToList();
+            }
         }
     }
 }
