@@ -16,19 +16,10 @@ namespace Rendario.Applications.Perseus
 {
     /// <summary>
     /// The program's start: shows the splash screen while the services, the project and the main
-    /// window with the tile viewer are made, then runs with the main window. The application is
-    /// itself the application service that services ask the container for.
+    /// window with the tile viewer are made, then runs with the main window.
     /// </summary>
-    public class App : Application, IApplicationService
+    public class App : Application
     {
-        public ServiceContainer ServiceContainer { get; private set; }
-
-        public PluginContainer PluginContainer { get; private set; }
-
-        public ImagePyramidProvider ImagePyramidProvider { get; private set; }
-
-        public PerseusProject Project { get; private set; }
-
         [STAThread]
         public static void Main()
         {
@@ -36,23 +27,20 @@ namespace Rendario.Applications.Perseus
             SplashScreen splash = new SplashScreen();
             splash.Show();
 
-            app.ServiceContainer = new ServiceContainer();
-            app.ServiceContainer.Register<ILayerLockService>(new LayerLockService());
-            app.ServiceContainer.Register<IConfigurationManager>(new ConfigurationManager());
-            app.ServiceContainer.Register<ILicenseManager>(new Rendario.Licensing.LicenseManager());
-            app.ServiceContainer.Register<IApplicationService>(app);
-            app.ServiceContainer.Register(new ViewerObjectsService());
-            app.PluginContainer = new PluginContainer();
-            app.ImagePyramidProvider = new ImagePyramidProvider();
-            app.Project = new PerseusProject();
+            ServiceContainer serviceContainer = new ServiceContainer();
+            serviceContainer.Register<ILayerLockService>(new LayerLockService());
+            serviceContainer.Register<IConfigurationManager>(new ConfigurationManager());
+            serviceContainer.Register<ILicenseManager>(new Rendario.Licensing.LicenseManager());
+            serviceContainer.Register(new ViewerObjectsService());
+            PerseusProject project = new PerseusProject();
 
             ViewerControl viewer = new ViewerControl
             {
-                ServiceContainer = app.ServiceContainer,
-                PluginContainer = app.PluginContainer,
-                ImagePyramidProvider = app.ImagePyramidProvider,
-                ProjectData = app.Project,
-                Data = app.Project.Layers,
+                ServiceContainer = serviceContainer,
+                PluginContainer = new PluginContainer(),
+                ImagePyramidProvider = new ImagePyramidProvider(),
+                ProjectData = project,
+                Data = project.Layers,
                 CurrentTool = ViewerTool.MouseNavigation
             };
             PerseusWindow window = new PerseusWindow { Title = "Perseus", Content = viewer };

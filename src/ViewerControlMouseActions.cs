@@ -8,7 +8,6 @@ namespace Rendario.Applications.Perseus.Views
     /// </summary>
     public enum DrawingLayerMouseAction
     {
-        None = DrawingLayer.Functions.None,
         MoveResize = DrawingLayer.Functions.MoveResize,
         CreateTiles = DrawingLayer.Functions.CreateTiles,
         CreateTileOval = DrawingLayer.Functions.CreateTileOval,

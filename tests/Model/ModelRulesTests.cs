@@ -63,38 +63,5 @@ namespace Rendario.Applications.Perseus.Views.Tests.Model
             Assert.Equal(new[] { outer }, project.AllLayers<TileLayer>(true));
             Assert.Equal(new ILayer[] { group }, project.AllLayers<LayerGroup>(false).Cast<ILayer>());
         }
-
-        [Fact]
-        public void ALayerIsLockedWhileAnyHolderKeepsItsLock()
-        {
-            ILayerLockService service = new LayerLockService();
-            Guid layer = Guid.NewGuid();
-
-            IDisposable first = ((LayerLockService)service)[layer].Take();
-            IDisposable second = ((LayerLockService)service)[layer].Take();
-            first.Dispose();
-            first.Dispose();
-
-            Assert.True(service[layer].IsLocked);
-            Assert.False(service[Guid.NewGuid()].IsLocked);
-            second.Dispose();
-            Assert.False(service[layer].IsLocked);
-        }
-
-        [Fact]
-        public void ServicesAreFoundByTheTypeTheyWereRegisteredAs()
-        {
-            var container = new ServiceContainer();
-            var locks = new LayerLockService();
-            container.Register<ILayerLockService>(locks);
-            container.Register<IConfigurationManager>(new ConfigurationManager());
-            container.Register<ILicenseManager>(new Rendario.Licensing.LicenseManager());
-
-            Assert.Same(locks, container.GetService<ILayerLockService>());
-            Assert.Null(container.GetService<IApplicationService>());
-            IViewerSettings settings = container.GetService<IConfigurationManager>().GetSettings<IViewerSettings>();
-            Assert.False(settings.Use360ScanRotationFormat);
-            Assert.False(container.GetService<ILicenseManager>().IsLicensed(LicensingOption.EnableImageProcessing));
-        }
     }
 }

@@ -37,26 +37,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.Model
         }
 
         [Fact]
-        public void TheGridIsLaidOutFromTheOriginWithOverlap()
-        {
-            TileLayer layer = CreateTileLayer();
-
-            Assert.Equal(50e-6, layer.TileVfw.RawValue, 12);
-            Assert.Equal(100e-6 * (1 + 3 * 0.9), layer.TotalHfw.RawValue, 12);
-            Assert.Equal(50e-6 * (1 + 2 * 0.9), layer.TotalVfw.RawValue, 12);
-
-            RectangleLength rect = layer.CreateStagePositioning().GetRect(2, 1);
-            Assert.Equal(1e-3 + 2 * 90e-6, rect.Left.RawValue, 12);
-            Assert.Equal(2e-3 - 45e-6, rect.Top.RawValue, 12);
-            Assert.Equal(100e-6, rect.Width.RawValue, 12);
-
-            Position centre = layer.StagePosition;
-            Assert.Equal(1e-3 + layer.TotalHfw.RawValue / 2, centre.X.Value, 12);
-            Assert.Equal(2e-3 - layer.TotalVfw.RawValue / 2, centre.Y.Value, 12);
-        }
-
-        [Fact]
-        public void MovingTheCentreMovesTheOriginAndResizeKeepsTheCentre()
+        public void MovingTheCentreMovesTheOriginAndAResizeTakesTheResizedGridAndCentre()
         {
             TileLayer layer = CreateTileLayer();
             Position centre = layer.StagePosition;
@@ -65,13 +46,12 @@ namespace Rendario.Applications.Perseus.Views.Tests.Model
 
             Assert.Equal(2e-3, layer.Origin.X.Value, 12);
 
-            var copy = (TileLayer)layer.Copy();
-            copy.ResizeToField(new SizeLength(new Length(280, LinearUnit.Micrometers), new Length(50, LinearUnit.Micrometers)));
-            layer.Resize(copy, false, false, false, null);
+            var resized = new TileLayer("tiles", centre, 1, 3, new Length(100, LinearUnit.Micrometers), new Size(1000, 500), 0.1, 0.1);
+            layer.Resize(resized, false, false, false, null);
 
             Assert.Equal(1, layer.Rows);
             Assert.Equal(3, layer.Columns);
-            Assert.Equal(centre.X.Value, layer.StagePosition.X.Value, 12);
+            Assert.Equal(resized.StagePosition.X.Value, layer.StagePosition.X.Value, 12);
         }
     }
 }

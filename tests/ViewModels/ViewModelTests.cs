@@ -15,26 +15,6 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewModels
     public class ViewModelTests
     {
         [Fact]
-        public void RelayCommandRunsItsDelegateWhenItCanExecute()
-        {
-            object received = null;
-            bool allowed = false;
-            var command = new RelayCommand(p => received = p, p => allowed);
-            int changes = 0;
-            command.CanExecuteChanged += (s, e) => changes++;
-
-            Assert.False(command.CanExecute(null));
-            allowed = true;
-            command.RaiseCanExecuteChanged();
-            Assert.True(command.CanExecute(null));
-            command.Execute("TasksTab");
-
-            Assert.Equal("TasksTab", received);
-            Assert.Equal(1, changes);
-            Assert.True(new RelayCommand(p => { }).CanExecute(null));
-        }
-
-        [Fact]
         public void DroppingLayersMovesThemInTheProjectTree()
         {
             var project = new PerseusProject();

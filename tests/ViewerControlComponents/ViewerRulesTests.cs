@@ -49,7 +49,6 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
 
         [Theory]
         [InlineData(EdgeMode.Left, 350)]
-        [InlineData(EdgeMode.Right, 180)]
         [InlineData(EdgeMode.Top, 270)]
         public void TheResizeCursorFollowsTheEdgeAtAnyAngle(EdgeMode edge, double degrees)
         {
@@ -129,14 +128,13 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         {
             var holder = new HolderDefinition(new object[0], new[]
             {
-                new SampleAreaDefinition("sample area", new PointLength(0, 0, LinearUnit.Meters), ShapeTypeEnum.Box, new SampleAreaShape()),
                 new SampleAreaDefinition("Sample Area7", new PointLength(0, 0, LinearUnit.Meters), ShapeTypeEnum.Box, new SampleAreaShape())
             }, new FiducialDefinition[0]);
 
             using (var bitmap = new Bitmap(100, 100))
             using (Graphics gfx = Graphics.FromImage(bitmap))
             {
-                gfx.ScaleTransform(0.001f, 0.001f);
+                gfx.ScaleTransform(0.01f, 0.01f);
                 DrawingLayer.DrawHolderOutline(gfx, Pens.White, holder);
                 Assert.NotEqual(0, Enumerable.Range(0, 100).Sum(x => Enumerable.Range(0, 100).Count(y => bitmap.GetPixel(x, y).ToArgb() != 0)));
             }

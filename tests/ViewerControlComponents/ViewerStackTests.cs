@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         // A red area of 200 x 100 µm centred on the stage origin.
         private static AnnotationLayer Area(double xMicrometers = 0)
         {
-            return new AnnotationLayer("area", new Position(new QLength(xMicrometers * 1e-6), new QLength(0)),
+            return new AnnotationLayer("area", new Position(new QLength(xMicrometers * 1e-6), new QLength(0), null),
                 new SizeLength(200, 100, LinearUnit.Micrometers), Color.Red, true);
         }
 
@@ -213,8 +213,8 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
         {
             var stack = new ViewerStack();
             stack.Drawing.CursorColor = Color.Yellow;
-            stack.Drawing.StageLimits = new Limits<Position>(new Position(new QLength(-1e-3), new QLength(-0.5e-3)),
-                new Position(new QLength(1e-3), new QLength(1.2e-3)));
+            stack.Drawing.StageLimits = new Limits<Position>(new Position(new QLength(-1e-3), new QLength(-0.5e-3), null),
+                new Position(new QLength(1e-3), new QLength(1.2e-3), null));
             stack.Drawing.CurrentFieldOfView = new Rendario.Applications.Perseus.Base.Types.FovRectangle(
                 new PointLength(500, -300, LinearUnit.Micrometers), new SizeLength(500, 300, LinearUnit.Micrometers));
 
@@ -235,7 +235,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             var red = new Bitmap(20, 10);
             using (Graphics gfx = Graphics.FromImage(red))
                 gfx.Clear(Color.Red);
-            stack.Project.Layers.Add(new ImageLayer("image", new Position(new QLength(0), new QLength(0)),
+            stack.Project.Layers.Add(new ImageLayer("image", new Position(new QLength(0), new QLength(0), null),
                 new SizeLength(200, 100, LinearUnit.Micrometers), red) { IsAligned = true });
             var area = new AreaSelectionEventArgs(null, new PointD(0, 0), new PointD(0, 0),
                 new SizeLength(400, 300, LinearUnit.Micrometers), null, Rectangle.Empty, null, Rectangle.Empty, Point.Empty,

@@ -35,7 +35,9 @@ namespace Rendario.Applications.Perseus.Base.Types
             : this(center, size)
         {
             if (angle != null)
+            {
                 this.Angle = new Angle(angle.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees), AngleUnit.Degrees);
+            }
             this.RotationAngle = rotationAngle ?? Angle.Empty;
         }
 

@@ -150,7 +150,9 @@ namespace Rendario.Applications.Perseus.HolderManager
             {
                 IEnumerable<HolderPoint> line = item is PolyLine ? ((PolyLine)item).Points : item is Curve ? ((Curve)item).Points : null;
                 if (line != null)
+                {
                     points.AddRange(line.Select(p => new System.Windows.Point(p.X.Meters, p.Y.Meters)));
+                }
                 Ellipse ellipse = item as Ellipse;
                 if (ellipse != null)
                 {

@@ -47,7 +47,9 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
                 if (!this.cache.TryGetValue(file, out tile))
                 {
                     if (!File.Exists(file))
+                    {
                         return null;
+                    }
                     using (Bitmap stored = new Bitmap(file))
                         tile = new Bitmap(stored);
                     this.Keep(file, tile);
@@ -59,7 +61,9 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         public void SetTile(int level, int column, int row, Bitmap tile)
         {
             if (this.readOnly)
+            {
                 throw new InvalidOperationException("The pyramid is read-only.");
+            }
             string file = this.TilePath(level, column, row);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             lock (this.cache)
@@ -73,7 +77,9 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         {
             Bitmap old;
             if (this.cache.TryGetValue(file, out old) && old != tile)
+            {
                 old.Dispose();
+            }
             this.cache[file] = tile;
             this.recent.Remove(file);
             this.recent.AddFirst(file);
@@ -91,7 +97,9 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
             lock (this.cache)
             {
                 foreach (Bitmap tile in this.cache.Values)
+                {
                     tile.Dispose();
+                }
                 this.cache.Clear();
                 this.recent.Clear();
             }
@@ -127,28 +135,11 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
         private readonly Dictionary<Guid, ImagePyramid> pyramids = new Dictionary<Guid, ImagePyramid>();
         private readonly HashSet<Guid> locked = new HashSet<Guid>();
 
-        public void Set(Guid layerGuid, ImagePyramid pyramid)
-        {
-            lock (this.pyramids)
-                this.pyramids[layerGuid] = pyramid;
-        }
-
         public ImagePyramid Get(Guid layerGuid)
         {
             ImagePyramid pyramid;
             lock (this.pyramids)
                 return this.pyramids.TryGetValue(layerGuid, out pyramid) ? pyramid : null;
-        }
-
-        public void SetLocked(Guid layerGuid, bool isLocked)
-        {
-            lock (this.locked)
-            {
-                if (isLocked)
-                    this.locked.Add(layerGuid);
-                else
-                    this.locked.Remove(layerGuid);
-            }
         }
 
         public bool IsLocked(Guid layerGuid)

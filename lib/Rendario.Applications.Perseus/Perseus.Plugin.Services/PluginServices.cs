@@ -17,11 +17,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         {
             this.tileLayer = tileLayer;
         }
-
-        public Guid PluginGuid
-        {
-            get { return this.tileLayer.PluginGuid; }
-        }
     }
 
     public static class Adapters
@@ -42,15 +37,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public event EventHandler SomethingChanged;
 
-        public void Add(Guid layerGuid, Action<Graphics, IViewportTransform> painter)
-        {
-            lock (this.painters)
-                this.painters.Add(new KeyValuePair<Guid, Action<Graphics, IViewportTransform>>(layerGuid, painter));
-            EventHandler handler = this.SomethingChanged;
-            if (handler != null)
-                handler(this, EventArgs.Empty);
-        }
-
         public void PaintFree(Graphics gfx, IViewportTransform transform, Guid layerGuid)
         {
             this.PaintForLayer(gfx, transform, layerGuid);
@@ -64,7 +50,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             foreach (KeyValuePair<Guid, Action<Graphics, IViewportTransform>> painter in painters)
             {
                 if (painter.Key == layerGuid)
+                {
                     painter.Value(gfx, transform);
+                }
             }
         }
     }

@@ -81,11 +81,6 @@ namespace Rendario.Applications.Perseus.Project
     {
         private readonly List<Media.Matrix> transforms = new List<Media.Matrix>();
 
-        public void Add(Media.Matrix transform)
-        {
-            this.transforms.Add(transform);
-        }
-
         /// <summary>
         /// All transforms applied one after the other; the identity when there are none.
         /// </summary>
@@ -93,7 +88,9 @@ namespace Rendario.Applications.Perseus.Project
         {
             Media.Matrix result = Media.Matrix.Identity;
             foreach (Media.Matrix transform in this.transforms)
+            {
                 result.Append(transform);
+            }
             return result;
         }
     }
@@ -193,13 +190,17 @@ namespace Rendario.Applications.Perseus.Project
             foreach (ILayer layer in layers)
             {
                 if (visibleOnly && !layer.Visible)
+                {
                     continue;
+                }
                 yield return layer;
                 LayerGroup group = layer as LayerGroup;
                 if (group != null)
                 {
                     foreach (ILayer child in Walk(group.Layers, visibleOnly))
+                    {
                         yield return child;
+                    }
                 }
             }
         }

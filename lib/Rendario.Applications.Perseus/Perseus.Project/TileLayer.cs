@@ -143,7 +143,9 @@ namespace Rendario.Applications.Perseus.Project
             set
             {
                 if (this.Tiles == null)
+                {
                     return;
+                }
                 Position topLeft = this.origin;
                 topLeft.X = value.X - (QLength)(this.TotalHfw / 2);
                 topLeft.Y = value.Y + (QLength)(this.TotalVfw / 2);
@@ -170,7 +172,9 @@ namespace Rendario.Applications.Perseus.Project
         {
             List<TileData> tiles = new List<TileData>();
             foreach (TileData tile in this.Tiles)
+            {
                 tiles.Add(tile);
+            }
             return tiles;
         }
 
@@ -194,7 +198,9 @@ namespace Rendario.Applications.Perseus.Project
         public void SetSingleSelectedTile(TileData tile)
         {
             foreach (TileData other in this.Tiles)
+            {
                 other.IsSelected = other == tile;
+            }
         }
 
         /// <summary>
@@ -203,7 +209,9 @@ namespace Rendario.Applications.Perseus.Project
         public void SelectTiles(IEnumerable<TileData> tiles)
         {
             foreach (TileData tile in tiles)
+            {
                 tile.IsSelected = true;
+            }
         }
 
         public object Copy()
@@ -224,26 +232,15 @@ namespace Rendario.Applications.Perseus.Project
             this.StagePosition = centre;
         }
 
-        /// <summary>
-        /// Sets the number of rows and columns that fit the field, at least one each, keeping the
-        /// centre; used while a resize is previewed on a copy.
-        /// </summary>
-        public void ResizeToField(SizeLength totalFieldSize)
-        {
-            Position centre = this.StagePosition;
-            int columns = Math.Max(1, (int)Math.Round(1 + (totalFieldSize.Width / this.TileHfw - 1) / (1 - this.OverlapHorizontal)));
-            int rows = Math.Max(1, (int)Math.Round(1 + (totalFieldSize.Height / this.TileVfw - 1) / (1 - this.OverlapVertical)));
-            this.SetGrid(rows, columns);
-            this.StagePosition = centre;
-        }
-
         private void SetGrid(int rows, int columns)
         {
             this.Tiles = new TileData[rows, columns];
             for (int row = 0; row < rows; row++)
             {
                 for (int column = 0; column < columns; column++)
+                {
                     this.Tiles[row, column] = new TileData(this, row, column);
+                }
             }
         }
     }

@@ -33,11 +33,6 @@ namespace Rendario.Applications.Perseus.Services
     {
         private readonly List<IPlugin> plugins = new List<IPlugin>();
 
-        public void Add(IPlugin plugin)
-        {
-            this.plugins.Add(plugin);
-        }
-
         public IPlugin GetPlugin(Guid pluginGuid)
         {
             return this.plugins.FirstOrDefault(p => p.Guid == pluginGuid);
@@ -83,7 +78,9 @@ namespace Rendario.Applications.Perseus.Services
             {
                 LayerLock held = Interlocked.Exchange(ref this.layerLock, null);
                 if (held != null)
+                {
                     Interlocked.Decrement(ref held.holders);
+                }
             }
         }
     }
@@ -103,7 +100,9 @@ namespace Rendario.Applications.Perseus.Services
                 {
                     LayerLock layerLock;
                     if (!this.locks.TryGetValue(layerGuid, out layerLock))
+                    {
                         this.locks[layerGuid] = layerLock = new LayerLock();
+                    }
                     return layerLock;
                 }
             }
@@ -136,10 +135,14 @@ namespace Rendario.Applications.Perseus.Services
             set
             {
                 if (this.use360ScanRotationFormat == value)
+                {
                     return;
+                }
                 this.use360ScanRotationFormat = value;
                 if (this.PropertyChanged != null)
+                {
                     this.PropertyChanged(this, new PropertyChangedEventArgs("Use360ScanRotationFormat"));
+                }
             }
         }
     }

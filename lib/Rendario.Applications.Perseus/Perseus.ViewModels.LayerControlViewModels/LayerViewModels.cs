@@ -77,7 +77,9 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         {
             LayerGroup group = this.Layer as LayerGroup;
             if (group == null || layer.Layer == this.Layer)
+            {
                 return;
+            }
             this.ListOf(layer.Layer).Remove(layer.Layer);
             group.Layers.Insert(0, layer.Layer);
         }
@@ -98,7 +100,9 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         private void MoveNextTo(LayerViewModelBase layer, int offset)
         {
             if (layer.Layer == this.Layer)
+            {
                 return;
+            }
             this.ListOf(this.Layer).Remove(this.Layer);
             IList<ILayer> target = this.ListOf(layer.Layer);
             target.Insert(target.IndexOf(layer.Layer) + offset, this.Layer);
@@ -110,11 +114,15 @@ namespace Rendario.Applications.Perseus.ViewModels.LayerControlViewModels
         private IList<ILayer> ListOf(ILayer layer)
         {
             if (this.project.Layers.Contains(layer))
+            {
                 return this.project.Layers;
+            }
             foreach (LayerGroup group in this.project.AllLayers<LayerGroup>(false))
             {
                 if (group.Layers.Contains(layer))
+                {
                     return group.Layers;
+                }
             }
             return new List<ILayer>();
         }

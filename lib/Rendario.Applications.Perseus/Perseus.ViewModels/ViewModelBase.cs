@@ -18,7 +18,9 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             PropertyChangedEventHandler handler = this.PropertyChanged;
             if (handler != null)
+            {
                 handler(this, new PropertyChangedEventArgs(propertyName));
+            }
         }
 
         /// <summary>
@@ -27,7 +29,9 @@ namespace Rendario.Applications.Perseus.ViewModels
         protected bool SetProperty<T>(ref T field, T value, string propertyName)
         {
             if (Equals(field, value))
+            {
                 return false;
+            }
             field = value;
             this.OnPropertyChanged(propertyName);
             return true;
@@ -35,46 +39,31 @@ namespace Rendario.Applications.Perseus.ViewModels
     }
 
     /// <summary>
-    /// A command that runs a delegate; with no can-execute delegate it can always run.
+    /// A command that runs a delegate; it can always run.
     /// </summary>
     public class RelayCommand : ICommand
     {
         private readonly Action<object> execute;
-        private readonly Predicate<object> canExecute;
 
         public RelayCommand(Action<object> execute)
-            : this(execute, null)
-        {
-        }
-
-        public RelayCommand(Action<object> execute, Predicate<object> canExecute)
         {
             if (execute == null)
+            {
                 throw new ArgumentNullException("execute");
+            }
             this.execute = execute;
-            this.canExecute = canExecute;
         }
 
         public event EventHandler CanExecuteChanged;
 
         public bool CanExecute(object parameter)
         {
-            return this.canExecute == null || this.canExecute(parameter);
+            return true;
         }
 
         public void Execute(object parameter)
         {
             this.execute(parameter);
-        }
-
-        /// <summary>
-        /// Tells the command's sources to ask CanExecute again.
-        /// </summary>
-        public void RaiseCanExecuteChanged()
-        {
-            EventHandler handler = this.CanExecuteChanged;
-            if (handler != null)
-                handler(this, EventArgs.Empty);
         }
     }
 }

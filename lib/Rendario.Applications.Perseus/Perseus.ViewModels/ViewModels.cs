@@ -138,7 +138,9 @@ namespace Rendario.Applications.Perseus.ViewModels
         {
             this.Items = new List<LayerGroupsViewModelItem>();
             foreach (LayerGroup group in project.AllLayers<LayerGroup>(false))
+            {
                 this.Items.Add(new LayerGroupsViewModelItem(group));
+            }
         }
 
         public IList<LayerGroupsViewModelItem> Items { get; private set; }
@@ -238,7 +240,9 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 int plane = Math.Max(0, Math.Min(value, this.LastPlane));
                 if (this.SetProperty(ref this.currentPlane, plane, "CurrentPlane"))
+                {
                     this.OnPropertyChanged("CurrentImages");
+                }
             }
         }
 
@@ -251,7 +255,9 @@ namespace Rendario.Applications.Perseus.ViewModels
             {
                 List<object> images = new List<object>();
                 foreach (TileImageStack stack in this.ImageStacks)
+                {
                     images.Add(this.currentPlane < stack.Planes.Count ? stack.Planes[this.currentPlane] : null);
+                }
                 return images;
             }
         }
@@ -267,7 +273,9 @@ namespace Rendario.Applications.Perseus.ViewModels
             this.OnPropertyChanged("LastPlane");
             EventHandler handler = this.ImageStacksRefreshed;
             if (handler != null)
+            {
                 handler(this, EventArgs.Empty);
+            }
         }
     }
 }

@@ -99,7 +99,9 @@ namespace Rendario.Applications.Common.Pyramid
         public void Paint(Rectangle sourceRect, PointF[] destPoints, Graphics gfx, ImageAttributes attributes, bool cropWhiteSpace)
         {
             if (sourceRect.Width <= 0 || sourceRect.Height <= 0)
+            {
                 return;
+            }
             double destWidth = Math.Sqrt(Math.Pow(destPoints[1].X - destPoints[0].X, 2) + Math.Pow(destPoints[1].Y - destPoints[0].Y, 2));
             double pixelsPerDestPixel = sourceRect.Width / Math.Max(destWidth, 1e-9);
             int level = Math.Max(0, Math.Min(this.Levels - 1, (int)Math.Floor(Math.Log(pixelsPerDestPixel, 2))));
@@ -118,13 +120,19 @@ namespace Rendario.Applications.Common.Pyramid
                 {
                     Bitmap tile = this.provider.GetTile(level, column, row);
                     if (tile == null)
+                    {
                         continue;
+                    }
                     Rectangle part = new Rectangle(column * tileWidth, row * tileHeight, tileWidth, tileHeight);
                     part.Intersect(source);
                     if (cropWhiteSpace)
+                    {
                         part.Intersect(image);
+                    }
                     if (part.Width <= 0 || part.Height <= 0)
+                    {
                         continue;
+                    }
                     PointF[] dest = { toDest(part.Left, part.Top), toDest(part.Right, part.Top), toDest(part.Left, part.Bottom) };
                     RectangleF tilePart = new RectangleF((part.X - column * tileWidth) / (float)scale, (part.Y - row * tileHeight) / (float)scale,
                         part.Width / (float)scale, part.Height / (float)scale);

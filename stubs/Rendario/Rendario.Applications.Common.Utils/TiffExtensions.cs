@@ -55,7 +55,9 @@ namespace Rendario.Applications.Common.Utils
             tif.SetField(TiffTag.SAMPLESPERPIXEL, samples);
             tif.SetField(TiffTag.PHOTOMETRIC, samples == 1 ? Photometric.MINISBLACK : Photometric.RGB);
             if (samples == 4)
+            {
                 tif.SetField(TiffTag.EXTRASAMPLES, 1, new short[] { (short)ExtraSample.UNASSALPHA });
+            }
         }
     }
 }

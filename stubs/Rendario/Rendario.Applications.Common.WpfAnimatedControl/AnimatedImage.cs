@@ -23,7 +23,9 @@ namespace Rendario.Applications.Common.WpfAnimatedControl
         public void StartAnimate()
         {
             if (this.IsAnimating)
+            {
                 return;
+            }
             DoubleAnimation turn = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(1)));
             turn.RepeatBehavior = RepeatBehavior.Forever;
             this.rotation.BeginAnimation(RotateTransform.AngleProperty, turn);

@@ -60,7 +60,9 @@ namespace Rendario.Applications.Common
         {
             EventHandler<BackgroundProcessProgressChangedEventArgs> handler = this.ProgressChanged;
             if (handler != null)
+            {
                 handler(this, new BackgroundProcessProgressChangedEventArgs(progressPercentage));
+            }
         }
 
         private void Execute()
@@ -75,7 +77,9 @@ namespace Rendario.Applications.Common
             }
             EventHandler<BackgroundProcessFinishedEventArgs> handler = this.Finished;
             if (handler != null)
+            {
                 handler(this, new BackgroundProcessFinishedEventArgs());
+            }
         }
     }
 }

@@ -6,11 +6,6 @@ namespace Rendario.Applications.SAL
 {
     public struct Position
     {
-        public Position(Length x, Length y)
-            : this(x, y, null)
-        {
-        }
-
         public Position(Length x, Length y, Angle r)
             : this()
         {

@@ -61,7 +61,9 @@ namespace Rendario.Imaging.DisplayClient
                 foreach (EditableGraphicsLayer layer in this.layers.OfType<EditableGraphicsLayer>())
                 {
                     foreach (EditableGraphicsLayer.Shape shape in layer.Shapes)
+                    {
                         bounds = bounds.IsEmpty ? shape.Bounds : RectangleF.Union(bounds, shape.Bounds);
+                    }
                 }
                 return bounds.IsEmpty ? new Rectangle(0, 0, 1, 1) : Rectangle.Round(bounds);
             }
@@ -142,7 +144,9 @@ namespace Rendario.Imaging.DisplayClient
         internal void OnCoordinatesChanged()
         {
             foreach (InputLayer layer in this.layers.OfType<InputLayer>().ToList())
+            {
                 layer.CoordinatesChanged(this, this.ClientRectangle);
+            }
             this.Invalidate();
         }
 
@@ -151,11 +155,17 @@ namespace Rendario.Imaging.DisplayClient
             Keys keys = Control.ModifierKeys;
             MouseModifiers modifiers = MouseModifiers.None;
             if ((keys & Keys.Shift) != 0)
+            {
                 modifiers |= MouseModifiers.Shift;
+            }
             if ((keys & Keys.Control) != 0)
+            {
                 modifiers |= MouseModifiers.Control;
+            }
             if ((keys & Keys.Alt) != 0)
+            {
                 modifiers |= MouseModifiers.Alt;
+            }
             return modifiers;
         }
 
@@ -175,8 +185,6 @@ namespace Rendario.Imaging.DisplayClient
                     return Buttons.Left;
                 case System.Windows.Forms.MouseButtons.Right:
                     return Buttons.Right;
-                case System.Windows.Forms.MouseButtons.Middle:
-                    return Buttons.Middle;
                 default:
                     return Buttons.None;
             }
@@ -186,7 +194,9 @@ namespace Rendario.Imaging.DisplayClient
         {
             base.OnPaint(e);
             foreach (InputOutputLayer layer in this.layers.OfType<InputOutputLayer>().ToList())
+            {
                 layer.Draw(this, e.Graphics, this.ClientRectangle, e.ClipRectangle);
+            }
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
@@ -212,13 +222,17 @@ namespace Rendario.Imaging.DisplayClient
             {
                 Size drag = SystemInformation.DragSize;
                 if (Math.Abs(e.X - this.pressPoint.X) < drag.Width && Math.Abs(e.Y - this.pressPoint.Y) < drag.Height)
+                {
                     return;
+                }
                 this.dragTried = true;
                 this.dragging = this.pressed.FirstOrDefault(
                     b => b.Layer.DragStarted(this, this.ClientRectangle, this.pressPoint, e.Location, b.Function));
             }
             foreach (Binding binding in this.receivers.Concat(new[] { this.dragging }).Where(b => b != null).Distinct().ToList())
+            {
                 binding.Layer.MouseMoved(this, this.ClientRectangle, e.Location, binding.Function);
+            }
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
@@ -229,7 +243,9 @@ namespace Rendario.Imaging.DisplayClient
             this.receivers = null;
             this.dragging = null;
             foreach (InputLayer layer in released)
+            {
                 layer.MouseUp(this, this.ClientRectangle, e.Location);
+            }
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)
@@ -237,23 +253,31 @@ namespace Rendario.Imaging.DisplayClient
             base.OnMouseWheel(e);
             Binding binding = this.Matching(Buttons.Wheel).FirstOrDefault();
             if (binding != null)
+            {
                 binding.Layer.MouseWheel(this, this.ClientRectangle, e.Location, e.Delta / 120.0, binding.Function);
+            }
         }
 
         protected override void OnMouseEnter(EventArgs e)
         {
             base.OnMouseEnter(e);
             if (this.HoverMouseWheel)
+            {
                 this.Focus();
+            }
             foreach (InputLayer layer in this.layers.OfType<InputLayer>().ToList())
+            {
                 layer.OnMouseEnter();
+            }
         }
 
         protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
             foreach (InputLayer layer in this.layers.OfType<InputLayer>().ToList())
+            {
                 layer.OnMouseLeave();
+            }
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -261,7 +285,9 @@ namespace Rendario.Imaging.DisplayClient
             base.OnKeyDown(e);
             Action action;
             if (this.hotKeys.TryGetValue(e.KeyCode, out action))
+            {
                 action();
+            }
         }
 
         /// <summary>
@@ -277,7 +303,9 @@ namespace Rendario.Imaging.DisplayClient
                 Binding binding = left.FirstOrDefault(b => b.Layer == layer);
                 Cursor layerCursor = layer.OnSetCursor(this, this.ClientRectangle, point, binding != null ? binding.Function : -1);
                 if (cursor == null)
+                {
                     cursor = layerCursor;
+                }
             }
             Cursor.Current = cursor ?? this.Cursor;
         }

@@ -31,8 +31,7 @@ namespace Rendario.Imaging.DisplayClient
 
         public enum FillStyle
         {
-            None,
-            Solid
+            None
         }
 
         public enum Functions
@@ -69,7 +68,9 @@ namespace Rendario.Imaging.DisplayClient
                 {
                     PointF location = this.Location;
                     if (this.Layer != null && this.Layer.CoordinateMode == CoordinateModeType.Center)
+                    {
                         location = new PointF(location.X - this.Size.Width / 2, location.Y - this.Size.Height / 2);
+                    }
                     return new RectangleF(location, this.Size);
                 }
             }
@@ -102,11 +103,6 @@ namespace Rendario.Imaging.DisplayClient
             internal override void Draw(Graphics gfx)
             {
                 RectangleF bounds = this.Bounds;
-                if (this.FillStyle == FillStyle.Solid)
-                {
-                    using (Brush brush = new SolidBrush(this.LineColor))
-                        gfx.FillRectangle(brush, bounds);
-                }
                 using (Pen pen = new Pen(this.LineColor, this.LineWidth))
                     gfx.DrawRectangle(pen, bounds.X, bounds.Y, bounds.Width, bounds.Height);
             }
@@ -126,7 +122,9 @@ namespace Rendario.Imaging.DisplayClient
             internal override void Draw(Graphics gfx)
             {
                 if (this.Image != null && this.Image.Bitmap != null)
+                {
                     gfx.DrawImage(this.Image.Bitmap, this.Bounds);
+                }
             }
         }
 
@@ -186,7 +184,9 @@ namespace Rendario.Imaging.DisplayClient
             Matrix old = gfx.Transform;
             gfx.Transform = this.Owner.ImageToScreen;
             foreach (Shape shape in this.shapes.Where(s => s.Visible))
+            {
                 shape.Draw(gfx);
+            }
             gfx.Transform = old;
         }
 
@@ -197,25 +197,35 @@ namespace Rendario.Imaging.DisplayClient
         public override bool MouseDown(ILayerMgrInternal mgr, System.Drawing.Rectangle client, Point point, int index)
         {
             if (index != (int)Functions.Edit)
+            {
                 return false;
+            }
             PointF imagePoint = this.Owner.ScreenToImage(point);
             Shape hit = this.shapes.LastOrDefault(s => s.Visible && s.Interactive && s.Bounds.Contains(imagePoint));
             foreach (Shape shape in this.shapes)
+            {
                 shape.Selected = shape == hit;
+            }
             this.Invalidate();
             if (hit == null || this.EditMode != EditModeType.Move)
+            {
                 return false;
+            }
             this.moving = hit;
             this.lastImagePoint = imagePoint;
             if (this.UserInteractionStarted != null)
+            {
                 this.UserInteractionStarted(this, EventArgs.Empty);
+            }
             return true;
         }
 
         public override void MouseMoved(ILayerMgrInternal mgr, System.Drawing.Rectangle client, Point point, int index)
         {
             if (this.moving == null)
+            {
                 return;
+            }
             PointF imagePoint = this.Owner.ScreenToImage(point);
             this.moving.Location = new PointF(this.moving.Location.X + imagePoint.X - this.lastImagePoint.X,
                 this.moving.Location.Y + imagePoint.Y - this.lastImagePoint.Y);
@@ -226,10 +236,14 @@ namespace Rendario.Imaging.DisplayClient
         public override void MouseUp(ILayerMgrInternal mgr, System.Drawing.Rectangle client, Point point)
         {
             if (this.moving == null)
+            {
                 return;
+            }
             this.moving = null;
             if (this.UserInteractionEnded != null)
+            {
                 this.UserInteractionEnded(this, EventArgs.Empty);
+            }
         }
     }
 }

@@ -15,7 +15,6 @@ namespace Rendario.Imaging.DisplayClient
         None = 0,
         Left = 1,
         Right = 2,
-        Middle = 4,
         Wheel = 8,
         Double = 16,
         DoubleClick = Double
@@ -109,7 +108,9 @@ namespace Rendario.Imaging.DisplayClient
         {
             DisplayClientControl owner = this.Owner;
             if (owner != null)
+            {
                 owner.Invalidate();
+            }
         }
     }
 
@@ -159,7 +160,9 @@ namespace Rendario.Imaging.DisplayClient
         {
             EventHandler<CoordinateSelectedEventArgs> handler = this.CoordinateSelected;
             if (index != (int)Functions.SelectCoordinate || handler == null)
+            {
                 return false;
+            }
             handler(this, new CoordinateSelectedEventArgs(Point.Truncate(this.Owner.ScreenToImage(point))));
             return true;
         }

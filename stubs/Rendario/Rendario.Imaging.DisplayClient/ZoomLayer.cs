@@ -32,9 +32,13 @@ namespace Rendario.Imaging.DisplayClient
             {
                 this.transformation = value;
                 if (this.TransformationChanged != null)
+                {
                     this.TransformationChanged(this, new TransformationEventArgs());
+                }
                 if (this.Owner != null)
+                {
                     this.Owner.OnCoordinatesChanged();
+                }
             }
         }
 
@@ -83,7 +87,9 @@ namespace Rendario.Imaging.DisplayClient
         public override bool MouseDown(ILayerMgrInternal mgr, Rectangle client, Point point, int index)
         {
             if (index != (int)Functions.ZoomIn)
+            {
                 return false;
+            }
             this.ZoomAt(2, point);
             return true;
         }
@@ -91,7 +97,9 @@ namespace Rendario.Imaging.DisplayClient
         public override bool DragStarted(ILayerMgrInternal mgr, Rectangle client, Point point0, Point point1, int index)
         {
             if (index != (int)Functions.Drag)
+            {
                 return false;
+            }
             this.lastDragPoint = point0;
             this.MouseMoved(mgr, client, point1, index);
             return true;
@@ -100,7 +108,9 @@ namespace Rendario.Imaging.DisplayClient
         public override void MouseMoved(ILayerMgrInternal mgr, Rectangle client, Point point, int index)
         {
             if (index != (int)Functions.Drag)
+            {
                 return;
+            }
             Matrix m = this.transformation.Clone();
             m.Translate(point.X - this.lastDragPoint.X, point.Y - this.lastDragPoint.Y, MatrixOrder.Append);
             this.lastDragPoint = point;
@@ -110,7 +120,9 @@ namespace Rendario.Imaging.DisplayClient
         public override void MouseWheel(ILayerMgrInternal mgr, Rectangle client, Point point, double delta, int index)
         {
             if (index == (int)Functions.ZoomIn)
+            {
                 this.ZoomAt(Math.Pow(1.25, delta), point);
+            }
         }
     }
 }

@@ -7,7 +7,6 @@ namespace Rendario.Logging
 {
     public enum LogSeverity
     {
-        Information,
         Warning,
         Error
     }
