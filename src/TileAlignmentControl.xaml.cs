@@ -377,10 +377,12 @@ namespace Rendario.Applications.Perseus.Views
             {
                 // The click is in client pixels and the cells in tile units, so the point is taken
                 // back through the zoom layer's transformation first.
-                System.Drawing.Drawing2D.Matrix screenToImage = zoomLayer.Transformation.Clone();
-                screenToImage.Invert();
                 DrawingPointF[] location = { e.Location };
-                screenToImage.TransformPoints(location);
+                using (System.Drawing.Drawing2D.Matrix screenToImage = zoomLayer.Transformation.Clone())
+                {
+                    screenToImage.Invert();
+                    screenToImage.TransformPoints(location);
+                }
                 Cell cell = FindCell(DrawingPoint.Truncate(location[0]));
                 // Clicking empty space passes null and clears the selection.
                 SelectCell(cell);
