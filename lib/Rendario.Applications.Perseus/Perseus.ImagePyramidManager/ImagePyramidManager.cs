@@ -129,23 +129,19 @@ namespace Rendario.Applications.Perseus.ImagePyramidManager
 
     /// <summary>
     /// The pyramids of the project's layers, and the layers whose pyramids are being written.
+    /// Nothing in this program gives a layer a pyramid or writes one, so there is none to hand out
+    /// and no layer is locked.
     /// </summary>
     public class ImagePyramidProvider : IImagePyramidProvider
     {
-        private readonly Dictionary<Guid, ImagePyramid> pyramids = new Dictionary<Guid, ImagePyramid>();
-        private readonly HashSet<Guid> locked = new HashSet<Guid>();
-
         public ImagePyramid Get(Guid layerGuid)
         {
-            ImagePyramid pyramid;
-            lock (this.pyramids)
-                return this.pyramids.TryGetValue(layerGuid, out pyramid) ? pyramid : null;
+            return null;
         }
 
         public bool IsLocked(Guid layerGuid)
         {
-            lock (this.locked)
-                return this.locked.Contains(layerGuid);
+            return false;
         }
     }
 }

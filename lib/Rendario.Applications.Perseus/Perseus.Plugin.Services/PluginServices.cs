@@ -29,31 +29,18 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
     /// <summary>
     /// Objects that plugins paint on the viewer, free or over a layer (Guid.Empty for free ones).
+    /// No plugin in this program hands one in, so there is nothing to paint and nothing changes.
     /// </summary>
     public class ViewerObjectsService
     {
-        private readonly List<KeyValuePair<Guid, Action<Graphics, IViewportTransform>>> painters =
-            new List<KeyValuePair<Guid, Action<Graphics, IViewportTransform>>>();
-
         public event EventHandler SomethingChanged;
 
         public void PaintFree(Graphics gfx, IViewportTransform transform, Guid layerGuid)
         {
-            this.PaintForLayer(gfx, transform, layerGuid);
         }
 
         public void PaintForLayer(Graphics gfx, IViewportTransform transform, Guid layerGuid)
         {
-            List<KeyValuePair<Guid, Action<Graphics, IViewportTransform>>> painters;
-            lock (this.painters)
-                painters = new List<KeyValuePair<Guid, Action<Graphics, IViewportTransform>>>(this.painters);
-            foreach (KeyValuePair<Guid, Action<Graphics, IViewportTransform>> painter in painters)
-            {
-                if (painter.Key == layerGuid)
-                {
-                    painter.Value(gfx, transform);
-                }
-            }
         }
     }
 }

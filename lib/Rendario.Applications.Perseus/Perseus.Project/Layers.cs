@@ -75,23 +75,17 @@ namespace Rendario.Applications.Perseus.Project
     }
 
     /// <summary>
-    /// The alignment transforms applied to a layer, oldest first, in stage metres with y up.
+    /// The alignment transforms applied to a layer, in stage metres with y up. Nothing in this
+    /// program records one, so a layer keeps its place.
     /// </summary>
     public class TransformHistory
     {
-        private readonly List<Media.Matrix> transforms = new List<Media.Matrix>();
-
         /// <summary>
-        /// All transforms applied one after the other; the identity when there are none.
+        /// All transforms applied one after the other: the identity, as there are none.
         /// </summary>
         public Media.Matrix Aggregate()
         {
-            Media.Matrix result = Media.Matrix.Identity;
-            foreach (Media.Matrix transform in this.transforms)
-            {
-                result.Append(transform);
-            }
-            return result;
+            return Media.Matrix.Identity;
         }
     }
 

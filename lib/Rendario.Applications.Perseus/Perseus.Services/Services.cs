@@ -29,18 +29,20 @@ namespace Rendario.Applications.Perseus.Services
         }
     }
 
+    /// <summary>
+    /// The program's plugins: this program loads none, so no plugin is found and none offers a
+    /// service.
+    /// </summary>
     public class PluginContainer : IPluginContainer
     {
-        private readonly List<IPlugin> plugins = new List<IPlugin>();
-
         public IPlugin GetPlugin(Guid pluginGuid)
         {
-            return this.plugins.FirstOrDefault(p => p.Guid == pluginGuid);
+            return null;
         }
 
         public IEnumerable<T> GetServices<T>()
         {
-            return this.plugins.Where(p => p.Active).SelectMany(p => p.GetServices<T>()).ToList();
+            return Enumerable.Empty<T>();
         }
     }
 
