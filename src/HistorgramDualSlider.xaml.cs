@@ -516,9 +516,9 @@ namespace Rendario.Applications.Perseus.Views
                     {
                         PathFigure polygon = new PathFigure();
                         polygon.StartPoint = new Point(-4.0, -(thickness / 2.0 - 1.0));
-                        polygon.Segments.Add(new LineSegment(new Point(+4.0, -(thickness / 2.0 - 1.0)), false));
-                        polygon.Segments.Add(new LineSegment(new Point(+4.0, +thickness / 2.0 - 1.0), false));
-                        polygon.Segments.Add(new LineSegment(new Point(-4.0, +thickness / 2.0 - 1.0), false));
+                        polygon.Segments.Add(new LineSegment(new Point(+4.0, -(thickness / 2.0 - 1.0)), true));
+                        polygon.Segments.Add(new LineSegment(new Point(+4.0, +thickness / 2.0 - 1.0), true));
+                        polygon.Segments.Add(new LineSegment(new Point(-4.0, +thickness / 2.0 - 1.0), true));
                         polygon.IsClosed = true;
                         polygons.Add(polygon);
                     }
@@ -856,6 +856,10 @@ namespace Rendario.Applications.Perseus.Views
                 offsetMin = 0.0;
                 offsetMax = 0.0;
             }
+            // A segment bound outside Minimum to Maximum, or a range set in passing with Minimum
+            // above Maximum, is held to the track, since a star weight cannot be negative.
+            offsetMin = Math.Min(Math.Max(offsetMin, 0.0), 1.0);
+            offsetMax = Math.Min(Math.Max(offsetMax, offsetMin), 1.0);
 
             SegmentMinGridLength = new GridLength(10.0 * offsetMin, GridUnitType.Star);
             SegmentMaxGridLength = new GridLength(10.0 * (1.0 - offsetMax), GridUnitType.Star);

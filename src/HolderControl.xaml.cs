@@ -156,6 +156,7 @@ namespace Rendario.Applications.Perseus.Views
                             g.DrawLine(pen, new PointF(x - fiducialMarkerSize, -y), new PointF(x + fiducialMarkerSize, -y));
                             g.DrawLine(pen, new PointF(x, -y - fiducialMarkerSize), new PointF(x, -y + fiducialMarkerSize));
                         }
+                        pen.Dispose();
                         
                         IntPtr hBitmap = bmp.GetHbitmap();
                         try

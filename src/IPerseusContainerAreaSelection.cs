@@ -112,12 +112,13 @@ namespace Rendario.Applications.Perseus.Views
             int tilesDone = 0;
             using (Bitmap bitmap = new Bitmap(tileImageSize.Width, tileImageSize.Height, PixelFormat.Format32bppArgb))
             {
+                Graphics g = null;
                 try
                 {
                     // Set bitmap resolution to 96 dpi x 96 dpi
                     bitmap.SetResolution(96f, 96f);
 
-                    Graphics g = Graphics.FromImage(bitmap);
+                    g = Graphics.FromImage(bitmap);
 
                     // Tile extent in area units comes from the unrounded counts, so steps line up
                     // with the pixel grid. With a 1000-pixel target, 256-pixel tiles and a
@@ -194,6 +195,11 @@ namespace Rendario.Applications.Perseus.Views
                 {
                     Log.WriteException("Exception thrown during AreaSelection enumeration", "InternalError", "AreaSelectionEnumerator", x);
                     Exception = x;
+                }
+                finally
+                {
+                    if (g != null)
+                        g.Dispose();
                 }
             }
         }

@@ -356,7 +356,7 @@ namespace Rendario.Applications.Perseus.Views {
         }
 
         private void ResetMouseToDefault() {
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
         }
 
         /// <summary>

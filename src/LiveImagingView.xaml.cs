@@ -35,9 +35,10 @@ namespace Rendario.Applications.Perseus.Views
             DoubleClickCommand = new RelayCommand( (x) => DoubleClick() );
 
             // The wheel comes from a global hook rather than WPF events, so it arrives even when
-            // this view lacks focus. The subscription is never removed, so the hook keeps this
-            // view alive.
-            MouseHookSingleton.MouseHook.MouseWheel += new EventHandler<MouseHook.MouseWheelEventArgs>(MouseHook_MouseWheel);
+            // this view lacks focus. The view listens only while it is loaded, so the hook does
+            // not keep a discarded view alive.
+            Loaded += delegate { MouseHookSingleton.MouseHook.MouseWheel += new EventHandler<MouseHook.MouseWheelEventArgs>(MouseHook_MouseWheel); };
+            Unloaded += delegate { MouseHookSingleton.MouseHook.MouseWheel -= new EventHandler<MouseHook.MouseWheelEventArgs>(MouseHook_MouseWheel); };
         }
         #endregion
 
@@ -55,8 +56,9 @@ namespace Rendario.Applications.Perseus.Views
             else
             {
                 // Only a visible view whose screen rectangle holds the cursor reacts. This stops
-                // hidden or other views from stepping focus.
-                if (Visibility == System.Windows.Visibility.Visible)
+                // hidden or other views from stepping focus. IsVisible also needs the view to be
+                // shown on screen, which PointToScreen needs.
+                if (IsVisible)
                 {
                     // if the mouse point is within the redirect area, take it
                     Point topLeft = PointToScreen(new Point(0, 0));
@@ -77,11 +79,11 @@ namespace Rendario.Applications.Perseus.Views
         /// </summary>
         private void DoubleClick()
         {
-            if (MoveToCommand != null && MoveToCommand.CanExecute(null))
+            // Before the first frame there is no image to take the click to.
+            if (MoveToCommand != null && MoveToCommand.CanExecute(null) && LiveImage.Source is BitmapSource)
             {
                 Point p = Mouse.GetPosition(LiveImage);
-                // Assumes the Image holds a BitmapSource with a non-zero rendered size; the cast
-                // and divisions rely on it.
+                // A shown BitmapSource has a non-zero rendered size; the divisions rely on it.
                 BitmapSource source = (BitmapSource)LiveImage.Source;
                 p.X *= source.Width / LiveImage.ActualWidth;
                 p.Y *= source.Height / LiveImage.ActualHeight;

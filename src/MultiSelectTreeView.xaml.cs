@@ -205,17 +205,18 @@ namespace Rendario.Applications.Perseus.Views
         // endItem included
         private List<object> FindRange(object startItem, object endItem)
         {
-            // Items are compared by reference. If an item is not found, FindIndex returns -1 and
-            // all[-1] throws.
+            // Items are compared by reference. An item that is not shown, such as an anchor
+            // hidden by collapsing its parent or removed from the tree, counts as the first item,
+            // as a null one does.
             var all = GetAllVisualItems(this);
             var res = new List<object>();
             var startindex = 0;
             var endIndex = 0;
             if (startItem != null)
-                startindex = all.FindIndex(item => item == startItem);
+                startindex = System.Math.Max(0, all.FindIndex(item => item == startItem));
 
             if(endItem != null)
-                endIndex = all.FindIndex(item => item == endItem);
+                endIndex = System.Math.Max(0, all.FindIndex(item => item == endItem));
 
             // The range follows the direction of the selection: anchor at 5 and end at 2 gives
             // items 5,4,3,2 in that order.

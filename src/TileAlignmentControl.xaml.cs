@@ -174,31 +174,31 @@ namespace Rendario.Applications.Perseus.Views
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
-            if (e.Property == CenterTileProperty)
+            if (e.Property == CenterTileProperty && ReleaseOldTile(e, CenterTile_PropertyChanged))
             {
                 // The centre cell is selectable but not draggable. The four neighbours can be
                 // dragged into alignment against it.
                 SetCell(1, 1, CenterTile, true, false);
-                // A handler is added each time the property is set. The handler maps a tile's
-                // changes to its fixed row and column.
+                // The new tile gets the handler that the old one gave up. The handler maps a
+                // tile's changes to its fixed row and column.
                 CenterTile.PropertyChanged += CenterTile_PropertyChanged;
             }
-            else if (e.Property == LeftTileProperty)
+            else if (e.Property == LeftTileProperty && ReleaseOldTile(e, LeftTile_PropertyChanged))
             {
                 SetCell(1, 0, LeftTile, true, true);
                 LeftTile.PropertyChanged += LeftTile_PropertyChanged;
             }
-            else if (e.Property == RightTileProperty)
+            else if (e.Property == RightTileProperty && ReleaseOldTile(e, RightTile_PropertyChanged))
             {
                 SetCell(1, 2, RightTile, true, true);
                 RightTile.PropertyChanged += RightTile_PropertyChanged;
             }
-            else if (e.Property == TopTileProperty)
+            else if (e.Property == TopTileProperty && ReleaseOldTile(e, TopTile_PropertyChanged))
             {
                 SetCell(0, 1, TopTile, true, true);
                 TopTile.PropertyChanged += TopTile_PropertyChanged;
             }
-            else if (e.Property == BottomTileProperty)
+            else if (e.Property == BottomTileProperty && ReleaseOldTile(e, BottomTile_PropertyChanged))
             {
                 SetCell(2, 1, BottomTile, true, true);
                 BottomTile.PropertyChanged += BottomTile_PropertyChanged;
@@ -223,6 +223,19 @@ namespace Rendario.Applications.Perseus.Views
                     RefreshCell(cell);
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes the handler off the tile that a tile property held before, and tells whether the
+        /// property now holds a tile. A property reset to null keeps its cell as it was.
+        /// </summary>
+        private static bool ReleaseOldTile(DependencyPropertyChangedEventArgs e, PropertyChangedEventHandler handler)
+        {
+            if (e.OldValue != null)
+            {
+                ((VM.AlignmentTile)e.OldValue).PropertyChanged -= handler;
+            }
+            return e.NewValue != null;
         }
 
         private void BottomTile_PropertyChanged(object sender, PropertyChangedEventArgs e)

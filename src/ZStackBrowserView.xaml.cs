@@ -36,8 +36,10 @@ namespace Rendario.Applications.Perseus.Views
 			InitializeComponent();
 			mainView.SizeChanged += new SizeChangedEventHandler(mainView_SizeChanged);
 			// The wheel comes from a global mouse hook, not WPF routed events, so it reports wheel
-			// turns anywhere on screen. The handler filters them by position.
-			MouseHookSingleton.MouseHook.MouseWheel += new EventHandler<MouseHook.MouseWheelEventArgs>(MouseHook_MouseWheel);
+			// turns anywhere on screen. The handler filters them by position. The view listens
+			// only while it is loaded, so the hook does not keep a closed view alive.
+			Loaded += delegate { MouseHookSingleton.MouseHook.MouseWheel += new EventHandler<MouseHook.MouseWheelEventArgs>(MouseHook_MouseWheel); };
+			Unloaded += delegate { MouseHookSingleton.MouseHook.MouseWheel -= new EventHandler<MouseHook.MouseWheelEventArgs>(MouseHook_MouseWheel); };
 		}
 
 		#endregion
@@ -57,7 +59,8 @@ namespace Rendario.Applications.Perseus.Views
 			}
 
 
-			if (this.Visibility == System.Windows.Visibility.Visible)
+			// IsVisible also needs the view to be shown on screen, which PointToScreen needs.
+			if (this.IsVisible)
 			{
 				Point tl = mainView.PointToScreen(new Point(0, 0));
 				Point br = mainView.PointToScreen(new Point(mainView.ActualWidth, mainView.ActualHeight));

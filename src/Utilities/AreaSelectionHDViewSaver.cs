@@ -84,6 +84,7 @@ namespace Rendario.Applications.Perseus.Views.Utilities
                         // waiting here keeps the provider undisposed until the last tile is
                         // copied.
                         finished.WaitOne();
+                        finished.Dispose();
 
                         if (areaEnumerator.Exception != null)
                         {
@@ -100,13 +101,15 @@ namespace Rendario.Applications.Perseus.Views.Utilities
 
                 this.Exception = exception;
 
-                // The folder is deleted only once the pyramid exists, so a failure before that
-                // leaves the target location untouched.
+                // What the save wrote (the parameters file and the "data" folder) is deleted only
+                // once the pyramid exists, so a failure before that leaves the target location
+                // untouched; other files in the folder are kept.
                 if (pyramid != null)
                 {
                     try
                     {
-                        Directory.Delete(this.targetLocation, true);
+                        File.Delete(Path.Combine(this.targetLocation, PerseusImagePyramidManager.ParametersFileName));
+                        Directory.Delete(Path.Combine(this.targetLocation, "data"), true);
                     }
                     catch (Exception exc)
                     {

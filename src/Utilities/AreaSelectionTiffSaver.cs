@@ -94,6 +94,7 @@ namespace Rendario.Applications.Perseus.Views.Utilities
                         // The Tiff must stay open until Finished fires, since tiles are written
                         // from the enumerator's callbacks.
                         finished.WaitOne();
+                        finished.Dispose();
 
                         if (areaEnumerator.Exception != null)
                         {

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Threading;
 
 using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Views.Utilities;
 using Rendario.Applications.Perseus.Views.ViewerControlComponents;
 using Rendario.Applications.Perseus.ViewModels;
 using Rendario.Applications.SAL;
@@ -237,11 +239,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
                 gfx.Clear(Color.Red);
             stack.Project.Layers.Add(new ImageLayer("image", new Position(new QLength(0), new QLength(0), null),
                 new SizeLength(200, 100, LinearUnit.Micrometers), red) { IsAligned = true });
-            var area = new AreaSelectionEventArgs(null, new PointD(0, 0), new PointD(0, 0),
-                new SizeLength(400, 300, LinearUnit.Micrometers), null, Rectangle.Empty, null, Rectangle.Empty, Point.Empty,
-                new Angle(0, AngleUnit.Degrees));
-            var enumerator = new AreaSelectionEnumerator(Dispatcher.CurrentDispatcher, stack.Services, new Rendario.Applications.Perseus.Services.PluginContainer(),
-                stack.Project.Layers, stack.Project, stack.Drawing.ImagePyramidProvider, area, Angle.Empty, new Size(200, 150), new Size(100, 100));
+            AreaSelectionEnumerator enumerator = Enumerator(stack);
             var tiles = new List<Point>();
             var progress = new List<float>();
             Color centre = Color.Empty;
@@ -259,6 +257,43 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             Assert.Equal(new[] { new Point(0, 0), new Point(100, 0), new Point(0, 100), new Point(100, 100) }, tiles);
             Assert.Equal(100, progress.Last());
             Assert.Equal(Color.Red.ToArgb(), centre.ToArgb());
+        }
+
+        // The 400 x 300 µm area about the stage origin as a 200 x 150 image in 100 x 100 tiles.
+        private static AreaSelectionEnumerator Enumerator(ViewerStack stack)
+        {
+            var area = new AreaSelectionEventArgs(null, new PointD(0, 0), new PointD(0, 0),
+                new SizeLength(400, 300, LinearUnit.Micrometers), null, Rectangle.Empty, null, Rectangle.Empty, Point.Empty,
+                new Angle(0, AngleUnit.Degrees));
+            return new AreaSelectionEnumerator(Dispatcher.CurrentDispatcher, stack.Services, new Rendario.Applications.Perseus.Services.PluginContainer(),
+                stack.Project.Layers, stack.Project, stack.Drawing.ImagePyramidProvider, area, Angle.Empty, new Size(200, 150), new Size(100, 100));
+        }
+
+        [Fact]
+        public void ACancelledPyramidSaveRemovesWhatItWroteAndNothingElse()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "kept");
+            var saver = new AreaSelectionHDViewSaver(Enumerator(new ViewerStack()), new Size(100, 100), new Size(200, 150), folder);
+            var finished = new System.Threading.ManualResetEvent(false);
+            saver.Finished += (s, e) => finished.Set();
+
+            // Under Mono the job fails before the cancel is seen, since its Dispatcher cannot post
+            // the layer's invalidation from the job's thread; either way the save ends failed.
+            saver.Cancel();
+            saver.Run();
+
+            try
+            {
+                Assert.True(finished.WaitOne(TimeSpan.FromSeconds(20)));
+                Assert.NotNull(saver.Exception);
+                Assert.Equal(new[] { Path.Combine(folder, "notes.txt") }, Directory.GetFileSystemEntries(folder));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }
