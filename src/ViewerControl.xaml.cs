@@ -256,6 +256,13 @@ namespace Rendario.Applications.Perseus.Views
             MouseHookSingleton.MouseHook.MouseWheel += mouseHook_MouseWheel;
         }
 
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            // The hook is the program's one instance, so the control stops listening when it
+            // leaves the window; otherwise the hook would keep it alive.
+            MouseHookSingleton.MouseHook.MouseWheel -= mouseHook_MouseWheel;
+        }
+
         private void RefreshFieldOfView()
         {
             if (displayClientControl != null)
@@ -273,8 +280,8 @@ namespace Rendario.Applications.Perseus.Views
                 Dispatcher.BeginInvoke(new Action<object, MouseWheelEventArgs>(mouseHook_MouseWheel), sender, e);
                 return;
             }
-            // Only a visible control reacts to the wheel.
-            if (Visibility == Visibility.Visible) // temporarly disabling control then still scrolling this control was causing exceptions
+            // Only a visible control, shown on screen as PointToScreen needs, reacts to the wheel.
+            if (IsVisible) // temporarly disabling control then still scrolling this control was causing exceptions
             {
                 Point deviceOrigin = PointToScreen(new System.Windows.Point(0, 0));
                 Point deviceBottomRight = PointToScreen(new System.Windows.Point(ActualWidth, ActualHeight));
@@ -1456,9 +1463,9 @@ namespace Rendario.Applications.Perseus.Views
                     return;
 
                 // Nudging is refused when either lock source reports the layer locked; the pyramid
-                // provider and the lock service are both consulted, and layerLockService is only
-                // set when a ServiceContainer was present.
-                if (ImagePyramidProvider.IsLocked(ActiveLayer.Guid) || layerLockService[ActiveLayer.Guid].IsLocked)
+                // provider and the lock service are both consulted where they are set, and
+                // layerLockService is only set when a ServiceContainer was present.
+                if ((ImagePyramidProvider != null && ImagePyramidProvider.IsLocked(ActiveLayer.Guid)) || (layerLockService != null && layerLockService[ActiveLayer.Guid].IsLocked))
                     return;
 
                 var scale = viewportTransform.GetCurrentScale();
@@ -1506,9 +1513,9 @@ namespace Rendario.Applications.Perseus.Views
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(map);
             g.Clear(System.Drawing.Color.Black);
             System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, 0, width, height);
-            // Only the drawing layer is rendered, onto black; the Graphics object is not disposed
-            // here.
+            // Only the drawing layer is rendered, onto black.
             drawingLayer.Draw(null, g, rect, rect);
+            g.Dispose();
             return map;
         }
 
@@ -1599,6 +1606,8 @@ namespace Rendario.Applications.Perseus.Views
                     if (drawingLayer != null)
                         ((IDisposable)drawingLayer).Dispose();
                     drawingLayer = null;
+                    gfx.Dispose();
+                    textureMatrix.Dispose();
                 }                
             }
             catch (Exception ex)

@@ -292,6 +292,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 matrix.Rotate((float)DragLayer.Rotation.GetValue(AngleUnit.Degrees));
                 var points = new[] { resizeDelta };
                 matrix.TransformVectors(points);
+                matrix.Dispose();
 
                 Position position = ResizeLayer.StagePosition.Copy();
                 position.X = new Length((double)DragLayer.StagePosition.X, LinearUnit.Meters) + new Length(points[0].X, LinearUnit.Meters);
@@ -355,7 +356,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                             // turns a missing key (null) into 0, and then the snap branch never
                             // runs.
                             int angle = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["DraggedRotateSnapAngle"]);
-                            if (Math.Abs(this._lastDraggedAngle) < angle)
+                            // The new angle decides, so turning away from zero leaves the snap.
+                            if (Math.Abs(resultAngle) < angle)
                             {
                                 DragLayer.Rotation = new Angle(0, DragLayer.Rotation.DefaultUnit);
                             }

@@ -593,11 +593,11 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                     smallImageCacheLevels = int.Parse(
                         System.Configuration.ConfigurationManager.AppSettings["SmallImageCacheLevels"]);
                 }
-                // Upper bound on the level count from the square root of the width. For 1024 that
-                // is 32.
-                if (smallImageCacheLevels > (int)(Math.Sqrt(maxSmallImageZoomedWidth)))
+                // Upper bound on the level count: each level halves the edge, down to one pixel.
+                // For 1024 that is 11.
+                if (smallImageCacheLevels > (int)Math.Round(Math.Log(maxSmallImageZoomedWidth, 2)) + 1)
                 {
-                    smallImageCacheLevels = (int)(Math.Sqrt(maxSmallImageZoomedWidth));
+                    smallImageCacheLevels = (int)Math.Round(Math.Log(maxSmallImageZoomedWidth, 2)) + 1;
                     Log.Write(string.Format("SmallImageCacheLevels specified in config is too big. Adjusted to {0}.", smallImageCacheLevels), LogSeverity.Warning);
                 }
 
@@ -1413,6 +1413,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 gfx.DrawLine(scaleBar, barLeft, barRight);
                 gfx.DrawLine(scaleBar, barLeftBottom, barLeftTop);
                 gfx.DrawLine(scaleBar, barRightBottom, barRightTop);
+                scaleBarOutline.Dispose();
+                scaleBar.Dispose();
 
                 var sf = new StringFormat();
                 sf.Alignment = StringAlignment.Center;
@@ -1433,6 +1435,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 gfx.DrawString(ex, labelFont, ScaleBarOutlineBrush, textLocation, sf);
                 textLocation.Y -= lineWidth;
                 gfx.DrawString(ex, labelFont, ScaleBarBrush, textLocation, sf);
+                sf.Dispose();
             }
             // The top-right corner of the scale bar panel.
             return new Point(panelSize.X, panelLocation.Y);
@@ -1637,6 +1640,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 else
                 {
                     // Sample areas named neither way get no label.
+                    font.Dispose();
                     continue;
                 }
                 SizeF size = gfx.MeasureString(name, font);
@@ -1662,7 +1666,9 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 
                 double locationX = ViewportTransform.ToDouble(pl.X) + offsetX;
                 double locationY = ViewportTransform.ToDouble(-pl.Y) + offsetY;
-                gfx.DrawString(name, font, new SolidBrush(pen.Color), (float)locationX, (float)locationY);
+                using (Brush brush = new SolidBrush(pen.Color))
+                    gfx.DrawString(name, font, brush, (float)locationX, (float)locationY);
+                font.Dispose();
             }
         }
 
@@ -3530,6 +3536,15 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 
         void IDisposable.Dispose()
         {
+            // The services outlive the layer, so the handlers the constructor added are taken off.
+            if (viewerObjectsService != null)
+            {
+                viewerObjectsService.SomethingChanged -= ViewerObjectsService_SomethingChanged;
+            }
+            if (viewerSettings != null)
+            {
+                viewerSettings.PropertyChanged -= viewerSettings_PropertyChanged;
+            }
         }
 
         public System.Windows.Point AlignmentPoint3

@@ -22,8 +22,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         {
             get
             {
-                // HitLayers is null until the first hit test, so reading this earlier throws.
-                if (HitLayers.Count > 0)
+                // HitLayers is null until the first hit test; no layer is hit before that.
+                if (HitLayers != null && HitLayers.Count > 0)
                 {
                     return HitLayers[0];
                 }

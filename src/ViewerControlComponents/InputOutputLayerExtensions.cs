@@ -36,6 +36,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 				Uri uri = new Uri("/Rendario.Applications.Perseus.Views;component/Cursors/Rotate.cur", UriKind.Relative);
 				StreamResourceInfo sri = System.Windows.Application.GetResourceStream(uri);
 				_rotateCursor = new Cursor(sri.Stream);
+				sri.Stream.Dispose();
 			}
 
 			return _rotateCursor;
@@ -48,6 +49,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 				Uri uri = new Uri("/Rendario.Applications.Perseus.Views;component/Cursors/HandGrab.cur", UriKind.Relative);
 				StreamResourceInfo sri = System.Windows.Application.GetResourceStream(uri);
 				_dragCursor = new Cursor(sri.Stream);
+				sri.Stream.Dispose();
 			}
 
 			return _dragCursor;

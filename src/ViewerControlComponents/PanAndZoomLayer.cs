@@ -107,6 +107,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         public void UnbindMouseDrag()
         {
             displayClientControl.UnbindMouse(this, (int)ControlMode.Pan);
+            displayClientControl.UnbindMouse(this, (int)ControlMode.RotatePan);
             displayClientControl.UnbindMouse(this, (int)ControlMode.ZoomRegion);
         }
 
@@ -122,6 +123,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         {
             displayClientControl.UnbindMouse(this, (int)ControlMode.WheelZoom);
             displayClientControl.UnbindMouse(this, (int)ControlMode.FineWheelZoom);
+            displayClientControl.UnbindMouse(this, (int)ControlMode.WheelRotate);
         }
 
         public override bool DragStarted(ILayerMgrInternal mgr, Rectangle client, Point point0, Point point1, int index)

@@ -370,12 +370,10 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             //inverted y
             var w = points[1].X - points[0].X;
             var h = points[1].Y - points[0].Y;
-            // The half diagonal divided by sqrt 2 equals half the side of a square; a 200 by 200
-            // box gives r = 100.
-            var r = (float)((Math.Sqrt((w * w) + (h * h)) / 2) / Math.Sqrt(2));
             // The midpoint of the two corners, with y flipped back to stage-up.
             var p = new LengthPoint((points[0].X + points[1].X) / 2, -(points[0].Y + points[1].Y) / 2, ScaledUnit);
-            var size = new SizeLength(r, r, ScaledUnit);
+            // The rectangle keeps its own width and height; the y flip may make h negative.
+            var size = new SizeLength(Math.Abs(w), Math.Abs(h), ScaledUnit);
             return new FovRectangle(p, size);
         }
 

@@ -27,6 +27,8 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             Assert.True(results.InsideLayer);
             Assert.Equal(1, results.Row);
             Assert.Equal(3, results.Column);
+            // The pointer grabs an edge 10 pixels (100 µm) away.
+            Assert.Equal(EdgeMode.Left, DragHandler.HitTestLayer(tiles, stack.ViewOf(-270, 0), stack.Transform).Edge);
         }
 
         [Fact]

@@ -113,6 +113,7 @@ namespace Rendario.Applications.Perseus.Views.Tests.ViewerControlComponents
             stack.Project.Layers.Add(area);
             int changes = 0;
             stack.HitTest.HitsChangedEvent += () => changes++;
+            Assert.Null(stack.HitTest.HitTopLayer);
 
             stack.Display.Hover(stack.ViewOf(50, 20));
             Assert.Equal(new IVisibleLayer[] { area }, stack.HitTest.HitLayers);
