@@ -897,12 +897,13 @@ namespace Rendario.Applications.Perseus.Views
 
         private void SetCell(int row, int column, VM.AlignmentTile tile, bool selectable, bool draggable)
         {
-            // An existing cell keeps its original selectable and draggable flags. Only size, image
-            // and position are applied again.
+            // An existing cell keeps its original selectable and draggable flags. Size, image,
+            // position and, as a new cell takes it, the outline colour come from the new tile.
             if (!HasCell(row, column))
             {
                 AddCell(row, column, selectable, draggable);
             }
+            SetCellBorderColor(row, column, tile.BorderColor);
             SetCellSize(row, column, TileSize);
             SetCellBitmap(row, column, tile.Image);
             ApplyPosition(row, column);
