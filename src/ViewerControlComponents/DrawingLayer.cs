@@ -1901,7 +1901,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                     new PointLength(borderFov.Right.ToRendarioType(), borderFov.Top.ToRendarioType() - captionHeight/2)
                 });
                 var clientRect = new Rectangle(client.X, client.Y, client.Width, client.Height);
-                var clientRectPoints = Geometry1.IntersectionPointsOf(borderPixels[0], borderPixels[1], clientRect);
+                var clientRectPoints = Geometry.IntersectionPointsOf(borderPixels[0], borderPixels[1], clientRect);
                 // If the caption line does not cross the client edge twice, the whole line is
                 // used.
                 if (clientRectPoints.Length != 2)
@@ -2165,7 +2165,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             var nclientRectangle = new System.Drawing.Rectangle((int) Math.Round(clientRectangle.X),
                 (int) Math.Round(clientRectangle.Y), (int) Math.Round(clientRectangle.Width),
                 (int) Math.Round(clientRectangle.Height));
-            var points = Geometry1.IntersectionPointsOf(windowsPoints[0], windowsPoints[1], nclientRectangle);
+            var points = Geometry.IntersectionPointsOf(windowsPoints[0], windowsPoints[1], nclientRectangle);
             if (points.Length == 2)
             {
                 gfx.DrawLine(new Pen(color, 1), new PointF((float) points[0].X, (float) points[0].Y),
@@ -2386,8 +2386,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             var drawingRectPolygon = new Polygon(points);
             var clientPolygon = Polygon.FromRectangle(client);
 
-            Intersection intersection1 = Geometry1.IntersectionOf(drawingRectPolygon, clientPolygon);
-            Intersection intersection2 = Geometry1.IntersectionOf(clientPolygon, drawingRectPolygon);
+            Intersection intersection1 = Geometry.IntersectionOf(drawingRectPolygon, clientPolygon);
+            Intersection intersection2 = Geometry.IntersectionOf(clientPolygon, drawingRectPolygon);
             var contains = intersection1 == Intersection.Containment || intersection2 == Intersection.Containment;
             return contains;
         }

@@ -168,11 +168,11 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             {
                 //give it a 5 x 5 pixel "hit area"
                 var outerArea = Polygon.FromRectangle(new Rectangle(clickPoint.X - 5, clickPoint.Y - 5, 10, 10));
-                results.InsideLayer = Geometry1.IntersectionOf(new PointF(xMin + (xLength / 2), yMin + (yLength / 2)), outerArea) == Intersection.Containment;
+                results.InsideLayer = Geometry.IntersectionOf(new PointF(xMin + (xLength / 2), yMin + (yLength / 2)), outerArea) == Intersection.Containment;
             }
             else
             {
-                results.InsideLayer = Geometry1.IntersectionOf(new PointF((float)clickPoint.X, (float)clickPoint.Y), insideArea) == Intersection.Containment;
+                results.InsideLayer = Geometry.IntersectionOf(new PointF((float)clickPoint.X, (float)clickPoint.Y), insideArea) == Intersection.Containment;
             }
 
             #endregion Determine if the markerLayer is really small

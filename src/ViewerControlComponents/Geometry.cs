@@ -7,7 +7,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
     /// <summary>
     /// Intersection tests of points, segments and polygons in view coordinates.
     /// </summary>
-    public static class Geometry1
+    public static class Geometry
     {
         /// <summary>
         /// Containment when the point is inside the polygon, Tangent when it is on its outline.
