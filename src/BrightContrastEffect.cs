@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace Rendario.Applications.Perseus.Views
 {
     /// <summary>
-    /// Effect that does a brightness / contrast effect. Must be hooked up to ATL shader.
+    /// Effect that does a brightness / contrast effect. Must be hooked up to HLSL shader.
     /// </summary>
     public class BrightContrastEffect : ShaderEffect
     {
@@ -44,7 +44,7 @@ namespace Rendario.Applications.Perseus.Views
         {
             base.OnPropertyChanged(e);
 
-            // HACK! ATL doesn't have a way to return bool values from a shader, so we map the bool
+            // HACK! HLSL doesn't have a way to return bool values from a shader, so we map the bool
             // Enabled to a float that is bound to SaturationWarningEnabledFloat
             if (e.Property == SaturationWarningEnabledProperty)
             {

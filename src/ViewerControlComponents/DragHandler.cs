@@ -62,8 +62,6 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 Row = -1,
                 Edge = EdgeMode.None
             };
-            var layerRotation = MatrixUtilities.GetAngle(viewportTransform.TransformForLayer(visibleLayer));
-            layerRotation.GetValue(AngleUnit.Degrees);
        
             Point rotatedPoint = viewportTransform.RotatePointToLayer(visibleLayer, clickPoint);
             ht.RotatedPoint = rotatedPoint;
@@ -143,10 +141,10 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                             PointD.NULL,
                             PointD.NULL);
 
-                        bool v = false;
-                        // The v flag stops the outer loop once a tile is found. The break only
+                        bool found = false;
+                        // The found flag stops the outer loop once a tile is found. The break only
                         // leaves the inner loop.
-                        for (int idxRow = 0; idxRow < tl.Tiles.GetLength(0) && v == false; idxRow++)
+                        for (int idxRow = 0; idxRow < tl.Tiles.GetLength(0) && found == false; idxRow++)
                         {
                             for (int idxCol =0; idxCol < tl.Tiles.GetLength(1); idxCol++)
                             {
@@ -158,7 +156,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                                 if (pointLayerNoRotation.X > rect.Location.X && pointLayerNoRotation.X < rect.Location.X + rect.Width &&
                                     pointLayerNoRotation.Y > rect.Location.Y - rect.Height && pointLayerNoRotation.Y < rect.Location.Y)
                                 {
-                                    v = true;
+                                    found = true;
                                     ht.Column = idxCol;
                                     ht.Row = idxRow;
                                     break;
@@ -506,11 +504,11 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         {
             // Returns false when there is no subscriber. The handler reports its outcome through
             // Success.
-            var repaintNeeded = ResizeTileLayer;
-            if (repaintNeeded != null)
+            var resizeTileLayer = ResizeTileLayer;
+            if (resizeTileLayer != null)
             {
                 var args = new ResizeTileLayerEventArgs(tileLayer, totalFieldSize, left, up);
-                repaintNeeded(this, args);
+                resizeTileLayer(this, args);
                 return args.Success;
             }
             return false;

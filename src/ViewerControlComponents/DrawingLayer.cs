@@ -1171,9 +1171,8 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
         }
 
         /// <summary>
-        /// Returns the power of ten that brings a magnitude to 1 or more. wdMarkerSize is 10 and
-        /// acts as the base here. Example: 0.00037 needs four multiplications, so the factor is
-        /// 10000. A zero length gives 1.
+        /// Returns the power of ten that brings a magnitude to 1 or more. Example: 0.00037 needs
+        /// four multiplications, so the factor is 10000. A zero length gives 1.
         /// </summary>
         private int CalculateScaleFactor(double rawValue)
         {
@@ -1184,7 +1183,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 
             while (rawValue > 0 && rawValue < 1)
             {
-                scaleFactor *= wdMarkerSize;
+                scaleFactor *= 10;
                 rawValue *= 10;
             }
 
@@ -2162,10 +2161,10 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 new System.Windows.Point(ViewportTransform.ToDouble(p2.X), -ViewportTransform.ToDouble(p2.Y))
             };
             transform.Transform(windowsPoints);
-            var nclientRectangle = new System.Drawing.Rectangle((int) Math.Round(clientRectangle.X),
+            var roundedClientRectangle = new System.Drawing.Rectangle((int) Math.Round(clientRectangle.X),
                 (int) Math.Round(clientRectangle.Y), (int) Math.Round(clientRectangle.Width),
                 (int) Math.Round(clientRectangle.Height));
-            var points = Geometry.IntersectionPointsOf(windowsPoints[0], windowsPoints[1], nclientRectangle);
+            var points = Geometry.IntersectionPointsOf(windowsPoints[0], windowsPoints[1], roundedClientRectangle);
             if (points.Length == 2)
             {
                 gfx.DrawLine(new Pen(color, 1), new PointF((float) points[0].X, (float) points[0].Y),
@@ -2336,10 +2335,9 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
 
         private static double DistanceBetween(System.Windows.Point point1, System.Windows.Point point2)
         {
-            double num1 = point2.X - point1.X;
-            double num2 = point2.Y - point1.Y;
-            double I = Math.Sqrt(num1 * num1 + num2 * num2);
-            return I;
+            double dx = point2.X - point1.X;
+            double dy = point2.Y - point1.Y;
+            return Math.Sqrt(dx * dx + dy * dy);
         }
         #endregion
 
@@ -2536,7 +2534,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 var startPoint = this.viewportTransform.StageToView(ruler.PointA);
                 var endPoint = this.viewportTransform.StageToView(ruler.PointB);
                 // Math.Atan of 0/0 is NaN when the ends coincide, so the rotation is then skipped.
-                var angle = Math.Atan((float)(endPoint.Y - startPoint.Y) / (float)(endPoint.X - startPoint.X)) / Math.PI * 180;
+                var angle = Math.Atan((float)(endPoint.Y - startPoint.Y) / (endPoint.X - startPoint.X)) / Math.PI * 180;
                 var oldSmoothing = gfx.SmoothingMode;
                 var oldTextRenderingHint = gfx.TextRenderingHint;
 
@@ -2579,7 +2577,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             if(distance != null)
             {
                 graphics.DrawEllipse(wdMarkerPen, point.X - wdMarkerSize/2,
-                    point.Y - wdMarkerSize/2, captionHeightPixels, captionHeightPixels);
+                    point.Y - wdMarkerSize/2, wdMarkerSize, wdMarkerSize);
 
                 var fontSize = graphics.MeasureString(label, wdLabelFont);
                 graphics.DrawString(label, wdLabelFont, wdLabelBrush, point.X - fontSize.Width / 2, point.Y + wdMarkerSize/2);
