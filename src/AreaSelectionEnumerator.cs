@@ -75,19 +75,19 @@ namespace Rendario.Applications.Perseus.Views
             // Tile counts round up, so a partial last row or column still gets a tile. For
             // example, a 1000x700 target with 256x256 tiles gives 3 rows (2.73) and 4 columns
             // (3.91), 12 tiles in all.
-            preciseNumRows = (double)targetImageSize.Height / (double)tileImageSize.Height;
+            preciseNumRows = (double)targetImageSize.Height / tileImageSize.Height;
             numRows = (int)Math.Ceiling(preciseNumRows);
-            preciseNumCols = (double)targetImageSize.Width / (double)tileImageSize.Width;
+            preciseNumCols = (double)targetImageSize.Width / tileImageSize.Width;
             numCols = (int)Math.Ceiling(preciseNumCols);
             numAllTiles = numRows * numCols;
         }
 
         private void UpdateProgress(int tileNumber)
         {
-            // Integer division truncates before the float cast: tile 5 of 12 reports 41, not
-            // 41.67. The guard avoids dividing by zero when there are no tiles.
+            // Integer division truncates: tile 5 of 12 reports 41, not 41.67. The guard avoids
+            // dividing by zero when there are no tiles.
             if (numAllTiles > 0)
-                OnProgressChanged((float)(100 * tileNumber / numAllTiles));
+                OnProgressChanged(100 * tileNumber / numAllTiles);
         }
 
         public event EventHandler<AreaSelectionTileEventArgs> TileEnumerated;

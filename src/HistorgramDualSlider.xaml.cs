@@ -394,7 +394,7 @@ namespace Rendario.Applications.Perseus.Views
 
                     // The first bin goes at Y = 1 and the last bin at Y = 0. With 5 bins, the bins
                     // land at 1, 0.75, 0.5, 0.25 and 0.
-                    points.Add(new Point(binValue, 1.0 - ((double)i / ((double)Histogram.NumBins - 1.0))));
+                    points.Add(new Point(binValue, 1.0 - (i / (Histogram.NumBins - 1.0))));
                 }
                 points.Add(new Point(0.0, 0.0));
             }

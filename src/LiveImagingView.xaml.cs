@@ -286,7 +286,7 @@ namespace Rendario.Applications.Perseus.Views
 		}
 		public static readonly DependencyProperty SaturationColorProperty =
 			DependencyProperty.Register("SaturationColor", typeof(Color),
-			typeof(LiveImagingView), new UIPropertyMetadata((Color)Colors.Red));
+			typeof(LiveImagingView), new UIPropertyMetadata(Colors.Red));
 
 		/// <summary>
 		/// Switch on/off to turn on saturation warning highlighting.

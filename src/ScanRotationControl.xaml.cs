@@ -19,7 +19,7 @@ namespace Rendario.Applications.Perseus.Views
         {
             // Enter pushes the text to the source right away, so an edit is committed without
             // losing focus.
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 System.Windows.Data.BindingExpression bindingExpression;
                 if (sender is TextBox)

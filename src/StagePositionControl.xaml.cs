@@ -20,7 +20,7 @@ namespace Rendario.Applications.Perseus.Views
         /// </summary>
         private void textBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 System.Windows.Data.BindingExpression bindingExpression;
                 if (sender is TextBox)

@@ -29,18 +29,18 @@ namespace Rendario.Applications.Perseus.Views
         /// Tile properties have no change callback. OnPropertyChanged handles every change instead.
         /// </summary>
         public static readonly DependencyProperty TileSizeProperty = DependencyProperty.Register("TileSize", typeof(DrawingSize), typeof(TileAlignmentControl), new PropertyMetadata(new DrawingSize(1, 1)));
-        public static readonly DependencyProperty CenterTileProperty = DependencyProperty.Register("CenterTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty LeftTileProperty = DependencyProperty.Register("LeftTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty RightTileProperty = DependencyProperty.Register("RightTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty TopTileProperty = DependencyProperty.Register("TopTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty BottomTileProperty = DependencyProperty.Register("BottomTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty FieldOfViewProperty = DependencyProperty.Register("FieldOfView", typeof(DrawingRectangleF), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
+        public static readonly DependencyProperty CenterTileProperty = DependencyProperty.Register("CenterTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty LeftTileProperty = DependencyProperty.Register("LeftTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty RightTileProperty = DependencyProperty.Register("RightTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty TopTileProperty = DependencyProperty.Register("TopTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty BottomTileProperty = DependencyProperty.Register("BottomTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty FieldOfViewProperty = DependencyProperty.Register("FieldOfView", typeof(DrawingRectangleF), typeof(TileAlignmentControl), new PropertyMetadata(null));
         public static readonly DependencyProperty ActiveTileProperty = DependencyProperty.Register("ActiveTile", typeof(VM.AlignmentTile), typeof(TileAlignmentControl));
-        public static readonly DependencyProperty DefaultCellSizeProperty = DependencyProperty.Register("DefaultCellSize", typeof(Size), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty DefaultCellColorProperty = DependencyProperty.Register("DefaultCellColor", typeof(Color), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty SelectedCellColorProperty = DependencyProperty.Register("SelectedCellColor", typeof(Color), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty CellLineWidthProperty = DependencyProperty.Register("CellLineWidth", typeof(int), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
-        public static readonly DependencyProperty SelectedCellLineWidthProperty = DependencyProperty.Register("SelectedCellLineWidth", typeof(int), typeof(TileAlignmentControl), new PropertyMetadata((PropertyChangedCallback)null));
+        public static readonly DependencyProperty DefaultCellSizeProperty = DependencyProperty.Register("DefaultCellSize", typeof(Size), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty DefaultCellColorProperty = DependencyProperty.Register("DefaultCellColor", typeof(Color), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty SelectedCellColorProperty = DependencyProperty.Register("SelectedCellColor", typeof(Color), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty CellLineWidthProperty = DependencyProperty.Register("CellLineWidth", typeof(int), typeof(TileAlignmentControl), new PropertyMetadata(null));
+        public static readonly DependencyProperty SelectedCellLineWidthProperty = DependencyProperty.Register("SelectedCellLineWidth", typeof(int), typeof(TileAlignmentControl), new PropertyMetadata(null));
 
         private DisplayClientControl displayClientControl1;
         private ZoomLayer zoomLayer;

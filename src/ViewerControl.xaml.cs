@@ -1506,7 +1506,6 @@ namespace Rendario.Applications.Perseus.Views
             width = (int)(width * mapProbe.HorizontalResolution / 96.0f);
             height = (int)(height * mapProbe.VerticalResolution / 96.0f);
             mapProbe.Dispose();
-            mapProbe = null;
 
             System.Drawing.Bitmap map = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             
@@ -1666,10 +1665,6 @@ namespace Rendario.Applications.Perseus.Views
        
                 oldRect.Add(panAndZoomLayer.ZoomLayerTransform.OffsetX);
                 oldRect.Add(panAndZoomLayer.ZoomLayerTransform.OffsetY);
-
-                // The result is never used; the offsets below are computed from the field-of-view
-                // rectangles instead.
-                var point = viewportTransform.StageToView(new Rendario.Types.PointLength(fovRect.X.ToRendarioType(), fovRect.Y.ToRendarioType()));
 
                 // new pan offset, transform new stage center to real artifical coordinates and substract actual center
                 double xOffset =((this.ActualWidth * (this.ActualFieldOfView.X.Micrometers - fovRect.X.Micrometers)) / this.ActualFieldOfView.Width.Micrometers);

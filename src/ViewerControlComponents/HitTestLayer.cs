@@ -172,7 +172,7 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
             }
             else
             {
-                results.InsideLayer = Geometry.IntersectionOf(new PointF((float)clickPoint.X, (float)clickPoint.Y), insideArea) == Intersection.Containment;
+                results.InsideLayer = Geometry.IntersectionOf(new PointF(clickPoint.X, clickPoint.Y), insideArea) == Intersection.Containment;
             }
 
             #endregion Determine if the markerLayer is really small

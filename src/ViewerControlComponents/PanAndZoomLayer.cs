@@ -384,11 +384,11 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 int x = (int)(((CurrentOffsetX - sel.Left) / CurrentZoom) * zoom + offsetX + 0.5);
                 int y = (int)(((CurrentOffsetY - sel.Top) / CurrentZoom) * zoom + offsetY + 0.5);
                 ApplyPositionLimits(ref x, ref y, zoom, mgr.ImageBounds, client);
-                var targetValues = new[] { (double)x, y, zoom };
+                var targetValues = new[] { x, y, zoom };
                 if (AnimationEnabled)
                 {
                     targetZoom = zoom;
-                    CurrentAnimationSequence = animation.Start(new[] { (double)CurrentOffsetX, CurrentOffsetY, CurrentZoom }, targetValues, null);
+                    CurrentAnimationSequence = animation.Start(new[] { CurrentOffsetX, CurrentOffsetY, CurrentZoom }, targetValues, null);
                 }
                 else
                     SetPositionAndScale(targetValues);
@@ -623,11 +623,11 @@ namespace Rendario.Applications.Perseus.Views.ViewerControlComponents
                 int y = (int)((point.Y - (zoom / CurrentZoom) *
                     (point.Y - CurrentOffsetY)) + 0.5);
                 ApplyPositionLimits(ref x, ref y, zoom, imageBounds, client);
-                var targetValues = new[] { (double)x, y, zoom };
+                var targetValues = new[] { x, y, zoom };
                 if (AnimationEnabled)
                 {
                     targetZoom = zoom;
-                    CurrentAnimationSequence = animation.Start(new[] { (double)CurrentOffsetX, CurrentOffsetY, CurrentZoom }, targetValues, null);
+                    CurrentAnimationSequence = animation.Start(new[] { CurrentOffsetX, CurrentOffsetY, CurrentZoom }, targetValues, null);
                 }
                 else
                     SetPositionAndScale(targetValues);
